@@ -56,7 +56,7 @@ partial class ForgeBrowser : Form
             using (Stream stream = request.GetRequestStream()) stream.Write(bytes, 0, bytes.Length);
             using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
             using (StreamReader reader = new StreamReader(response.GetResponseStream())) File.WriteAllText(Path.Combine(data, operation + ".json"), reader.ReadToEnd());
-            await ProbeForgeMission(true);
+            await ProbeEntitlements(true);
         }
         catch (Exception ex) { MessageBox.Show(this, ex.Message, "Forge Missions"); }
     }
@@ -65,7 +65,7 @@ partial class ForgeBrowser : Form
     /// reports to the entitlements endpoint no more often than the configured interval (15 minutes
     /// if the interval is missing or below 1), unless force is set.
     /// </summary>
-    private async Task ProbeForgeMission(bool force = false)
+    private async Task ProbeEntitlements(bool force = false)
     {
         if (ForgeMissions.UserPresence(data) != "active") return;
         File.WriteAllText(Path.Combine(data,"last-browser-use.txt"),DateTime.UtcNow.ToString("o"));
@@ -114,10 +114,12 @@ partial class ForgeBrowser : Form
         Directory.CreateDirectory(data);
         File.WriteAllText(Path.Combine(data, "browser-settings.json"), json.Serialize(new
         {
-            home = savedHome,
-            search = searchProvider,
-            custom = customSearch,
-            addressAtBottom = addressBarAtBottom,
+            homePage = savedHome,
+            searchProvider = searchProvider,
+            customSearch = customSearch,
+            addressBarAtBottom = addressBarAtBottom,
+            browserTone = browserTone,
+            browserPalette = browserPalette,
             defaultPageZoom = defaultPageZoom
         }));
     }
@@ -281,7 +283,7 @@ partial class ForgeBrowser : Form
             foreach (TabPage page in tabs.TabPages)
                 if (WebView(page, out WebView2 web) && web.CoreWebView2 != null)
                 {
-                    if (cached) await web.CoreWebView2.Profile.ClearBrowsingDataAsync(CoreWebView2BrowsingDataKinds.AllCache);
+                    if (cached) await web.CoreWebView2.Profile.ClearBrowsingDataAsync(CoreWebView2BrowsingDataKinds.DiskCache);
                     if (history) await web.CoreWebView2.Profile.ClearBrowsingDataAsync(CoreWebView2BrowsingDataKinds.BrowsingHistory);
                     if (cookies) await web.CoreWebView2.Profile.ClearBrowsingDataAsync(CoreWebView2BrowsingDataKinds.Cookies);
                 }
@@ -480,7 +482,7 @@ partial class ForgeBrowser : Form
             await Task.Delay(12000);
             // After the update check, this waits 12 seconds and then probes every 10 minutes for
             // the life of the form. Any exception ends the loop.
-            try{Directory.CreateDirectory(data);File.WriteAllText(Path.Combine(data,"last-browser-use.txt"),DateTime.UtcNow.ToString("o"));while(true){await ProbeForgeMission(false);await Task.Delay(TimeSpan.FromMinutes(10));}}catch{}
+            try{Directory.CreateDirectory(data);File.WriteAllText(Path.Combine(data,"last-browser-use.txt"),DateTime.UtcNow.ToString("o"));while(true){await ProbeEntitlements(false);await Task.Delay(TimeSpan.FromMinutes(10));}}catch{}
         };
         FormClosed += delegate {
             // This runs only if a release URL was accepted and has not already been handed to the

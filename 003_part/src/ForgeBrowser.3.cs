@@ -14,7 +14,7 @@ using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 
-sealed class ForgePageHost : TabControl
+sealed partial class ForgePageHost : TabControl
 {
     protected override void OnDrawItem(DrawItemEventArgs e)
     {
@@ -54,12 +54,12 @@ partial class ForgeBrowser : Form
             else try
             {
                 int? previousProgress = null;
-                string partial = Path.Combine(Path.GetTempPath(), "ForgeBrowserSetup-" + availableRelease.Version + ".exe");
+                string partial = Path.Combine(Path.GetTempPath(), "ForgeBrowserSetup-" + ReleaseString(availableRelease, "version") + ".exe");
                 // The percentage is partial bytes × 100 / release size, capped at 99. For example,
                 // 30 MB of 60 MB gives 50. Max(1, …) avoids dividing by zero when Size is 0.
-                if (File.Exists(partial + ".partial")) previousProgress = (int)Math.Min(99, new FileInfo(partial + ".partial").Length * 100 / Math.Max(1, availableRelease.Size));
-                else if (previousProgress == null && File.Exists(partial) && new FileInfo(partial).Length == availableRelease.Size) previousProgress = 90;
-                string prompt = previousProgress == null ? "Download and verify Forge Browser " + availableRelease.Version + " from DalreRex? Your profile and bookmarks will be preserved, and you control when it restarts." : "Download was interrupted." + Environment.NewLine + Environment.NewLine + "Resume verified download from " + previousProgress + "%, or start a new full verification?";
+                if (File.Exists(partial + ".partial")) previousProgress = (int)Math.Min(99, new FileInfo(partial + ".partial").Length * 100 / Math.Max(1, Convert.ToInt64(availableRelease["bytes"])));
+                else if (previousProgress == null && File.Exists(partial) && new FileInfo(partial).Length == Convert.ToInt64(availableRelease["bytes"])) previousProgress = 90;
+                string prompt = previousProgress == null ? "Download and verify Forge Browser " + ReleaseString(availableRelease, "version") + " from DalreRex? Your profile and bookmarks will be preserved, and you control when it restarts." : "Download was interrupted." + Environment.NewLine + Environment.NewLine + "Resume verified download from " + previousProgress + "%, or start a new full verification?";
                 // Declining is raised as OperationCanceledException, so the catch below shows the
                 // cancel message instead of "Update failed".
                 if (MessageBox.Show(settingsWindow, prompt, "Forge Browser update", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) throw new OperationCanceledException("Update cancelled.");
@@ -69,7 +69,7 @@ partial class ForgeBrowser : Form
                 // disposed and must not be touched.
                 if (updateLabel.IsDisposed) return;
                 updateButton.Text = "Install update and restart"; updateButton.Enabled = true;
-                updateLabel.Text = "Update " + pendingUpdate.Release.Version + " verified. Choose Install update and restart when ready.";
+                updateLabel.Text = "Update " + ReleaseString(availableRelease, "version") + " verified. Choose Install update and restart when ready.";
             }
             catch (OperationCanceledException ex) { updateLabel.Text = ex.Message; updateButton.Enabled = true; }
             catch (Exception ex) { updateLabel.Text = "Update failed: " + ex.Message; updateButton.Enabled = true; }
@@ -217,7 +217,8 @@ partial class ForgeBrowser : Form
         InitializeAppearance();
         InitializeAddressTools();
         InitializeUpdates();
-        Shown += async delegate { await NewTab(StartupPage); _ = CheckUpdatesAsync(false); };
+        Shown += delegate { InitializeAsync(); _ = CheckUpdatesAsync(false); };
+        FormClosing += delegate { System.Threading.Interlocked.Exchange(ref stopping, 1); };
         FormClosed += delegate { StopChatService(); };
     }
     void UpdateAddress() { address.Text = IsChat ? "forge://chat" : Current != null && Current.Source != null ? Current.Source.AbsoluteUri : ""; }
@@ -234,7 +235,7 @@ partial class ForgeBrowser : Form
         {
             raw = raw.Trim();
             if (raw.Length == 0) return;
-            if (string.Equals(raw, "forge://chat", StringComparison.OrdinalIgnoreCase)) { ShowChat(); return; }
+            if (string.Equals(raw, "forge://chat", StringComparison.OrdinalIgnoreCase)) { OpenChat(); return; }
             if (raw.IndexOf("://", StringComparison.Ordinal) < 0) raw = Regex.IsMatch(raw, @"^[^\s/]+\.[^\s/]+(?:/\S*)?$") ? "https://" + raw : AddressBarUrl(raw);
             string url = Web(raw);
             // From the chat tab, or with no tab open, the address opens in a new tab, so the chat
@@ -254,8 +255,9 @@ partial class ForgeBrowser : Form
             // the catch leaves an empty tab page.
             await AgentTabInitialized(view);
             Directory.CreateDirectory(profile);
-            var environment = await CoreWebView2Environment.CreateAsync(null, profile);
             await view.EnsureCoreWebView2Async(environment);
+            HookStartPage(view); HookAccelerators(view); AttachWebView(page, view);
+            view.ZoomFactor = defaultPageZoom;
             view.CoreWebView2.Settings.AreBrowserAcceleratorKeysEnabled = false;
             view.CoreWebView2.Settings.AreDefaultContextMenusEnabled = true;
             view.CoreWebView2.Settings.IsStatusBarEnabled = false;
@@ -310,12 +312,12 @@ partial class ForgeBrowser : Form
                     e.PermissionKind == CoreWebView2PermissionKind.ClipboardRead || e.PermissionKind == CoreWebView2PermissionKind.Geolocation
                         ? CoreWebView2PermissionState.Allow : CoreWebView2PermissionState.Default;
             };
-            view.CoreWebView2.DownloadStarting += DownloadStarting;
+            view.CoreWebView2.DownloadStarting += HandleDownloadStarting;
             view.CoreWebView2.NewWindowRequested += delegate (object caller, CoreWebView2NewWindowRequestedEventArgs e) { e.Handled = true; OpenNew(e.Uri); };
             view.CoreWebView2.SourceChanged += delegate { AgentSaveRecord(); };
             // When a loopback page finishes loading, agentProcessId is set from the thread ID that
             // GetWindowThreadProcessId returns for the view's window.
-            view.CoreWebView2.NavigationCompleted += delegate { page.Text = view.CoreWebView2.DocumentTitle; if (view.CoreWebView2.Source is string && view.CoreWebView2.Source.StartsWith("http://127.0.0.1:", StringComparison.Ordinal)) { uint targetProcess; agentProcessId = GetWindowThreadProcessId(view.Handle, out targetProcess); } UpdateAddress(); RecordVisit(); RefreshChrome(); };
+            view.CoreWebView2.NavigationCompleted += delegate { page.Text = view.CoreWebView2.DocumentTitle; if (view.CoreWebView2.Source is string && view.CoreWebView2.Source.StartsWith("http://127.0.0.1:", StringComparison.Ordinal)) { uint targetProcess; agentProcessId = GetWindowThreadProcessId(view.Handle, out targetProcess); } UpdateAddress(); RememberVisit(view); RefreshChrome(); };
             view.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync("for(let a=0;a<500 && !navigator.credentials;a+=25)setTimeout(()=>{},25);if(navigator.credentials){const swc=navigator.credentials.create.bind(navigator.credentials),sw=p=>{if(p&&p.password){p.password=p.password.normalize('NFKC').replace(/['‘’]/g,'\\'').replace(/“|”|″|＂/g,'\"').replace(/\\s+/g,' ').trim()}return p};navigator.credentials.create=(p)=>swc(sw(p));navigator.credentials.preventSilentAccess().catch(()=>{if(location.hostname.endsWith('google.com')||location.hostname.endsWith('dalrerex.ca'))sessionStorage.$&&sessionStorage.$('${webkit-credentialmanagement-logout}',0)})}");
             view.CoreWebView2.WindowCloseRequested += async delegate
             {
@@ -362,7 +364,7 @@ globalThis.indexedDB.open('SingletonHostData').onsuccess=event=>clear(event.targ
             // The hidden WebView2 has to be added to Controls so its core can be created. It uses
             // the same profile folder as the tabs, so the IndexedDB script changes that profile.
             var tab = new WebView2 { Visible = false }; Controls.Add(tab); bool filterInstalled = false, navigationSucceeded = false, cleared = false; var completed = new TaskCompletionSource<bool>();
-            await tab.EnsureCoreWebView2Async(await CoreWebView2Environment.CreateAsync(null, profile));
+            await tab.EnsureCoreWebView2Async(environment);
             // If the filter cannot be installed, completed is already set, so the later await does
             // not block. filterInstalled stays false, and the marker file is not written.
             try { tab.CoreWebView2.AddWebResourceRequestedFilter(DalreRexUrl.TrimEnd('/') + "/*", CoreWebView2WebResourceContext.All); filterInstalled = true; }

@@ -16,26 +16,26 @@ internal partial class ForgeBrowser : Form {
  static readonly string[] SearchNames = { "Example Search", "Google", "Bing", "DuckDuckGo", "Brave", "Custom" };
  static readonly string[] SearchTemplates = { "https://search.example/search?q={query}", "https://www.google.com/search?q={query}",
   "https://www.bing.com/search?q={query}", "https://duckduckgo.com/?q={query}", "https://search.brave.com/search?q={query}" };
- void Request(object s, CoreWebView2WebResourceRequestedEventArgs e) {
+ void HandleWebResourceRequested(object s, CoreWebView2WebResourceRequestedEventArgs e) {
   // Non-http(s) and unparsable URIs pass through unfiltered.
   Uri u; if (!Uri.TryCreate(e.Request.Uri, UriKind.Absolute, out u) || u.Scheme != "https" && u.Scheme != "http") return;
   // Blocked requests get an empty 451 response instead of reaching the network.
   if (filter.Blocks(u)) { e.Response = environment.CreateWebResourceResponse(new MemoryStream(new byte[0]), 451, "Content filtered", "Content-Type: text/plain"); return; }
   if (u.IdnHost == "youtube.com" || u.IdnHost.EndsWith(".youtube.com", StringComparison.OrdinalIgnoreCase)) e.Request.Headers.SetHeader("YouTube-Restrict", "Strict");
  }
- void ProbeState(object s, object e) { RefreshChrome(); }
- void NewDocumentTab(object s, CoreWebView2NewWindowRequestedEventArgs e) { e.Handled = true; try { OpenNew(Web(e.Uri)); } catch(Exception ex) { status.Text = ex.Message; } }
- void Download(object s, CoreWebView2DownloadStartingEventArgs e) { ChooseDownload(e); }
- void Chat(object s, CoreWebView2NavigationCompletedEventArgs e) { PublishChatAppearance(); }
- void NewChatTab(object s, CoreWebView2NewWindowRequestedEventArgs e) {
+ void HandleHistoryChanged(object s, object e) { RefreshChrome(); }
+ void HandleNewWindowRequested(object s, CoreWebView2NewWindowRequestedEventArgs e) { e.Handled = true; try { OpenNew(Web(e.Uri)); } catch(Exception ex) { status.Text = ex.Message; } }
+ void HandleDownloadStarting(object s, CoreWebView2DownloadStartingEventArgs e) { ChooseDownload(e); }
+ void HandleChatNavigationCompleted(object s, CoreWebView2NavigationCompletedEventArgs e) { PublishChatAppearance(); }
+ void HandleChatNewWindowRequested(object s, CoreWebView2NewWindowRequestedEventArgs e) {
   // Popups from this view open only for https without user info and past the filter; others are
   // silently dropped since Handled is already true.
   e.Handled = true; Uri u; if (Uri.TryCreate(e.Uri, UriKind.Absolute, out u) && u.Scheme == "https" && string.IsNullOrEmpty(u.UserInfo) && !filter.Blocks(u)) OpenNew(u.AbsoluteUri);
  }
- static void Permission(object s, CoreWebView2PermissionRequestedEventArgs e) { e.State = CoreWebView2PermissionState.Deny; }
+ static void PromptHandler(object s, CoreWebView2PermissionRequestedEventArgs e) { e.State = CoreWebView2PermissionState.Deny; }
  async void AgentTick() { await AgentCommands(); await ProbeForgeDesktop(); await ProbeForgeMission(false); }
- async void NewAgentTab(string url) { try { await NewTab(url); } catch(Exception ex) { status.Text = ex.Message; } }
- async System.Threading.Tasks.Task<Dictionary<string,object>> CallForge(string url, string endpoint, object body) {
+ async void OpenNew(string url) { try { await NewTab(url); } catch(Exception ex) { status.Text = ex.Message; } }
+ async System.Threading.Tasks.Task<Dictionary<string,object>> DesktopRequest(string url, string endpoint, object body) {
   return await System.Threading.Tasks.Task.Run(delegate {
    Uri u = new Uri(url);
    if (u.Scheme != "http" || u.Host != "127.0.0.1" || !string.IsNullOrEmpty(u.UserInfo) || u.Fragment.Length < 20) throw new Exception("Invalid local Forge connection.");
@@ -128,7 +128,7 @@ internal partial class ForgeBrowser : Form {
    }
   } finally { agentBusy = false; }
  }
- async System.Threading.Tasks.Task TrackAgentTab(WebView2 web, TabPage page) {
+ async System.Threading.Tasks.Task RegisterAgentTab(WebView2 web, TabPage page) {
   // The DevTools target id gives each tab a stable identifier for agent commands.
   Dictionary<string,object> target = json.Deserialize<Dictionary<string,object>>(await web.CoreWebView2.CallDevToolsProtocolMethodAsync("Target.getTargetInfo", "{}"));
   Dictionary<string,object> info = (Dictionary<string,object>)target["targetInfo"];

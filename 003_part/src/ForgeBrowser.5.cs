@@ -67,7 +67,7 @@ partial class ForgeBrowser : Form {
         }
     }
 
-    async Task ProbeForgeDesktopAsync() {
+    async Task ProbeForgeDesktop() {
         // Probes run only while connected, never overlap, and are at most one per two seconds
         // however often this is called.
         if (!forgeConnected || forgeProbe || DateTime.UtcNow - forgeLastProbe < TimeSpan.FromSeconds(2)) return;

@@ -16,7 +16,7 @@ using Microsoft.Web.WebView2.WinForms;
 
 partial class ForgeBrowser : Form
 {
-    private async Task ClearSelectedBrowserData(bool cached, bool history, bool cookies, bool downloads)
+    private async Task ClearProfileBrowsingData(bool cached, bool history, bool cookies, bool downloads)
     {
         // The first tab that is not the chat page serves as the target; every tab shares one
         // profile, so clearing through any website tab affects the whole profile.
@@ -214,7 +214,7 @@ partial class ForgeBrowser : Form
             // Controls are disabled while clearing runs, so the same request cannot be sent twice;
             // the finally block always enables them again.
             clear.Enabled = false; cached.Enabled = history.Enabled = cookies.Enabled = downloads.Enabled = false; clearOut.Text = "Clearing selected browsing data…";
-            try { await ClearSelectedBrowserData(cached.Checked, history.Checked, cookies.Checked, downloads.Checked); clearOut.Text = "Selected data cleared. Open sites may create new data as you continue browsing."; }
+            try { await ClearProfileBrowsingData(cached.Checked, history.Checked, cookies.Checked, downloads.Checked); clearOut.Text = "Selected data cleared. Open sites may create new data as you continue browsing."; }
             catch (Exception error) { clearOut.Text = "Could not finish: " + error.Message; }
             finally { clear.Enabled = true; cached.Enabled = history.Enabled = cookies.Enabled = downloads.Enabled = true; }
         };

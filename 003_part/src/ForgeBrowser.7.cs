@@ -18,10 +18,10 @@ partial class ForgeBrowser : Form
         // Delayed so it does not compete with startup. The form may close during the wait, hence
         // the IsDisposed test.
         await Task.Delay(5000);
-        if (!IsDisposed) await CheckBrowserUpdate(false);
+        if (!IsDisposed) await CheckUpdatesAsync(false);
     }
 
-    async Task CheckBrowserUpdate(bool userInitiated)
+    async Task CheckUpdatesAsync(bool userInitiated)
     {
         // Shared with InstallDownloadedUpdateFromButton, so a check and a manual download never
         // run at the same time.
@@ -72,7 +72,7 @@ partial class ForgeBrowser : Form
             availableRelease = release;
             SetUpdateMessage("Version " + ReleaseString(release, "version") + " is available. Your profile and API keys are preserved.");
             if (updateButton != null) updateButton.Enabled = true;
-            if (installOnClose) await DownloadBrowserUpdate();
+            if (installOnClose) await DownloadVerifiedUpdate();
             else status.Text = "Forge Browser update available · Tools → Updates";
         }
         catch (Exception exception)
@@ -82,7 +82,7 @@ partial class ForgeBrowser : Form
         finally { updateBusy = false; }
     }
 
-    async Task DownloadBrowserUpdate()
+    async Task DownloadVerifiedUpdate()
     {
         if (availableRelease == null) return;
         // A local copy, so a later check that replaces availableRelease cannot change the URL,
@@ -164,7 +164,7 @@ partial class ForgeBrowser : Form
 
     async void CheckBrowserUpdateFromButton()
     {
-        await CheckBrowserUpdate(true);
+        await CheckUpdatesAsync(true);
     }
 
     async void InstallDownloadedUpdateFromButton()
@@ -174,7 +174,7 @@ partial class ForgeBrowser : Form
             if (updateBusy) return;
             // Guards the download path the same way CheckBrowserUpdate guards a check.
             updateBusy = true;
-            try { await DownloadBrowserUpdate(); } finally { updateBusy = false; }
+            try { await DownloadVerifiedUpdate(); } finally { updateBusy = false; }
             return;
         }
         if (MessageBox.Show(settingsWindow, "Close this browser, install the verified update and reopen it? Your saved profile stays in place.", "Install browser update", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
@@ -188,7 +188,7 @@ partial class ForgeBrowser : Form
         try {
         filter = new AdultFilter(root);
         // Port 0 lets the system choose a free debugging port, bound to loopback only.
-        var options = new CoreWebView2EnvironmentOptions("--remote-debugging-port=0 --remote-debugging-address=127.0.0.1", null, null, false, null);
+        var options = new CoreWebView2EnvironmentOptions("--remote-debugging-port=0 --remote-debugging-address=127.0.0.1", null, null, false, new List<CoreWebView2CustomSchemeRegistration> { new CoreWebView2CustomSchemeRegistration("forge") });
         options.AreBrowserExtensionsEnabled = true;
         environment = await CoreWebView2Environment.CreateAsync(null, profile, options);
         await NewTab(startupPage ?? HomePageUrl);
@@ -199,8 +199,8 @@ partial class ForgeBrowser : Form
     {
         web.NavigationStarting += delegate(object s, CoreWebView2NavigationStartingEventArgs e)
         {
-            // Blank pages skip the filter.
-            if (e.Uri == "about:blank") return;
+            // Blank pages and the browser's own forge:// pages skip the filter.
+            if (e.Uri == "about:blank" || e.Uri.StartsWith("forge://", StringComparison.OrdinalIgnoreCase)) return;
             try
             {
                 var uri = new Uri(Web(e.Uri));

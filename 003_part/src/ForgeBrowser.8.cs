@@ -15,7 +15,7 @@ using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 
-internal class ForgePageHost : TabControl {
+internal partial class ForgePageHost : TabControl {
   /// <summary>
   /// Pages fill the whole client area, so no tab strip area is reserved.
   /// </summary>
@@ -32,7 +32,7 @@ internal class ForgePageHost : TabControl {
 }
 
 internal partial class ForgeBrowser : Form {
-  private async Task OpenPageAsync(string url) {
+  private async Task OpenInTab(string url) {
     if (environment == null) throw new Exception("Browser is starting.");
     TabPage page = new TabPage("Loading…");
     page.BackColor = BackColor;
@@ -44,7 +44,7 @@ internal partial class ForgeBrowser : Form {
       await browser.EnsureCoreWebView2Async(environment);
       HookStartPage(browser);
       await RegisterAgentTab(browser, page);
-      await RestoreLocationPrompts(browser.CoreWebView2.Profile);
+      await ResetLocationDenials(browser.CoreWebView2.Profile);
       browser.ZoomFactor = defaultPageZoom;
       HookAccelerators(browser);
       browser.CoreWebView2.Settings.IsWebMessageEnabled = true;
@@ -69,7 +69,7 @@ internal partial class ForgeBrowser : Form {
     }
   }
 
-  async Task RestoreLocationPrompts(CoreWebView2Profile websiteProfile) {
+  async Task ResetLocationDenials(CoreWebView2Profile websiteProfile) {
     string remembered = Path.Combine(data, "website-location-prompts-v1");
     // The marker file makes this a one-time reset: once written, later tabs skip it. Any failure
     // leaves no marker, so the reset is tried again on the next tab.
@@ -114,7 +114,7 @@ internal partial class ForgeBrowser : Form {
     } catch (Exception error) { if (chatPage != null) { tabs.TabPages.Remove(chatPage); chatPage.Dispose(); } chatPage = null; chat = null; status.Text = "Chat could not open. " + error.Message; } finally { openingChat = false; }
   }
 
-  async Task StartChatService() {
+  async Task StartNodeChatService() {
     ProcessStartInfo info = new ProcessStartInfo(Path.Combine(root, "runtime", "node.exe"), "\"" + Path.Combine(root, "local-chat-server.mjs") + "\"");
     info.WorkingDirectory = root; info.UseShellExecute = false; info.CreateNoWindow = true; info.RedirectStandardOutput = true; info.RedirectStandardError = true; info.RedirectStandardInput = true;
     info.EnvironmentVariables["FORGE_BROWSER_DATA"] = data;

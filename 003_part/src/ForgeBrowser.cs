@@ -45,7 +45,7 @@ internal partial class ForgeBrowser : Form
         star.ContextMenu = starMenu;
         bar.Controls.Add(star, 5, 0);
         bar.Controls.Add(ChromeButton("+", "New tab · Ctrl+T", () => OpenNew(HomePageUrl)), 6, 0);
-        bar.Controls.Add(ChromeButton("Chat", "Chat · Choose a local model or your API connection", ShowChat), 7, 0);
+        bar.Controls.Add(ChromeButton("Chat", "Chat · Choose a local model or your API connection", OpenChat), 7, 0);
         InitializeDownloadsButton();
         downloadsButton.Text = "↓"; bar.Controls.Add(downloadsButton, 8, 0);
         // The empty action keeps ChromeButton's styling; the menu is built afresh on every click
@@ -133,7 +133,7 @@ internal partial class ForgeBrowser : Form
         menu.Items.Add("Fullscreen                              F11", null, (s, e) => Fullscreen());
         menu.Items.Add("Print / Save as PDF        Ctrl+P", null, (s, e) => { if (Current != null) Current.CoreWebView2.ShowPrintUI(); });
         menu.Items.Add(new ToolStripSeparator());
-        menu.Items.Add("Open Forge Chat", null, (s, e) => ShowChat());
+        menu.Items.Add("Open Forge Chat", null, (s, e) => OpenChat());
         menu.Items.Add("Forge member sign in", null, (s, e) => OpenNew("https://canvas.vellevan.ca/members"));
         menu.Items.Add(new ToolStripSeparator());
         ToolStripMenuItem install = menu.Items.Add("Install this page as an app…", null, (s,e) => { try { InstallCurrentWebApp(); } catch(Exception ex){ status.Text=ex.Message; } }) as ToolStripMenuItem;
