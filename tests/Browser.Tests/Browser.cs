@@ -1,0 +1,59 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Microsoft.Web.WebView2.WinForms;
+
+/// <summary>
+/// Starts ForgeBrowser's own Main with --data-root on a UI thread of this process (under Xvfb) and
+/// reaches the window's members by name on that thread, as its controls, menus and pages do.
+/// </summary>
+internal sealed class Browser : IDisposable
+{
+    public static readonly Type Type = Assembly.Load("ForgeBrowser").GetType("ForgeBrowser");
+    const BindingFlags All = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
+    public readonly string Data;
+    public Form Form { get; private set; }
+    readonly Thread thread;
+
+    public Browser(string data = null)
+    {
+        Data = data ?? Run.Folder();
+        thread = new Thread(() => Type.GetMethod("Main", All).Invoke(null, new object[] { new[] { "--data-root", Data } }));
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        Until(() => (Form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType() == Type && f.Visible && !f.IsDisposed)) != null);
+        WaitFor(() => Current != null && Current.CoreWebView2 != null && Current.Source != null);
+    }
+
+    public T On<T>(Func<T> work) { return (T)Form.Invoke(work); }
+    public void On(Action work) { Form.Invoke(work); }
+    public object Call(string name, params object[] args) { return On(() => Type.GetMethod(name, All).Invoke(Form, args)); }
+    public T Get<T>(string name) { return On(() => (T)(Type.GetField(name, All)?.GetValue(Form) ?? Type.GetProperty(name, All).GetValue(Form))); }
+    public WebView2 Current { get { return Get<WebView2>("Current"); } }
+    public string Status { get { return On(() => Get<Label>("status").Text); } }
+    public void WaitFor(Func<bool> condition, int seconds = 20) { Until(() => On(condition), seconds); }
+
+    /// <summary>Runs work, which opens a modal dialog, and presses the dialog's button with that text.</summary>
+    public void Answering(string button, Action work)
+    {
+        var presser = new Thread(() => Until(() => Application.OpenForms.Cast<Form>().Any(f => f != Form && f.Visible &&
+            (bool)f.Invoke((Func<bool>)(() => { var b = f.Controls.OfType<Button>().FirstOrDefault(x => x.Text.Replace("&", "") == button); if (b != null) b.PerformClick(); return b != null; })))));
+        presser.Start();
+        work();
+        presser.Join();
+    }
+
+    static void Until(Func<bool> condition, int seconds = 20)
+    {
+        for (var end = DateTime.UtcNow.AddSeconds(seconds); !condition(); Thread.Sleep(100))
+            if (DateTime.UtcNow > end) throw new TimeoutException("The browser did not reach the expected state.");
+    }
+
+    public void Dispose()
+    {
+        if (!Form.IsDisposed) On(() => Form.Close());
+        thread.Join(20000);
+    }
+}
