@@ -15,14 +15,16 @@ internal sealed class Browser : IDisposable
     const BindingFlags All = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
     public readonly string Data;
     public Form Form { get; private set; }
-    readonly Thread thread;
+    // Mono's WindowsFormsSynchronizationContext posts through one control made on the first UI thread,
+    // so every browser runs its Main, in turn, on that one thread, which lives as long as the tests.
+    static readonly System.Collections.Concurrent.BlockingCollection<Action> ui = new System.Collections.Concurrent.BlockingCollection<Action>();
+    static Browser() { var t = new Thread(() => { foreach (var work in ui.GetConsumingEnumerable()) work(); }) { IsBackground = true }; t.SetApartmentState(ApartmentState.STA); t.Start(); }
+    readonly ManualResetEventSlim ended = new ManualResetEventSlim();
 
     public Browser(string data = null)
     {
         Data = data ?? Run.Folder();
-        thread = new Thread(() => Type.GetMethod("Main", All).Invoke(null, new object[] { new[] { "--data-root", Data } }));
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
+        ui.Add(() => { try { Type.GetMethod("Main", All).Invoke(null, new object[] { new[] { "--data-root", Data } }); } finally { ended.Set(); } });
         Until(() => (Form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType() == Type && f.Visible && !f.IsDisposed)) != null);
         WaitFor(() => Current != null && Current.CoreWebView2 != null && Current.Source != null);
     }
@@ -53,7 +55,7 @@ internal sealed class Browser : IDisposable
 
     public void Dispose()
     {
-        if (!Form.IsDisposed) On(() => Form.Close());
-        thread.Join(20000);
+        if (!Form.IsDisposed) On(() => { foreach (var owned in Form.OwnedForms) owned.Close(); Form.Close(); });
+        ended.Wait(20000);
     }
 }

@@ -1,0 +1,162 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
+using System.Web.Script.Serialization;
+using System.Windows.Forms;
+using Xunit;
+
+/// <summary>The browser's everyday jobs, driven as the user and the start page drive them.</summary>
+[Collection("browser")]
+public class BrowserTests
+{
+    // A local site whose every page is titled "Local <path>".
+    static readonly string Site = Serve();
+    static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
+
+    static string Serve()
+    {
+        var free = new TcpListener(IPAddress.Loopback, 0); free.Start();
+        string prefix = "http://localhost:" + ((IPEndPoint)free.LocalEndpoint).Port + "/"; free.Stop();
+        var listener = new HttpListener(); listener.Prefixes.Add(prefix); listener.Start();
+        Task.Run(() => { for (;;) { var c = listener.GetContext(); var page = Encoding.UTF8.GetBytes("<html><head><title>Local " + c.Request.Url.AbsolutePath.Trim('/') + "</title></head></html>");
+            c.Response.ContentType = "text/html"; c.Response.OutputStream.Write(page, 0, page.Length); c.Response.Close(); } });
+        return prefix;
+    }
+
+    /// <summary>A browser whose saved homepage is the local page, so its first tab opens there.</summary>
+    static Browser Open(string page = "home")
+    {
+        var data = Run.Folder();
+        File.WriteAllText(Path.Combine(data, "browser-settings.json"), "{\"homePage\":\"" + Site + page + "\"}");
+        var b = new Browser(data);
+        b.WaitFor(() => b.Current.CoreWebView2.DocumentTitle == "Local " + page);
+        return b;
+    }
+
+    static List<Dictionary<string, string>> Saved(Browser b, string name)
+    {
+        try { return Json.Deserialize<List<Dictionary<string, string>>>(File.ReadAllText(Path.Combine(b.Data, name + ".json"))); }
+        catch (FileNotFoundException) { return new List<Dictionary<string, string>>(); }
+    }
+
+    [Fact]
+    public void AddressBarOpensPageAndRecordsItInHistory()
+    {
+        using (var b = Open())
+        {
+            b.On(() => b.Get<TextBox>("address").Text = Site + "news?q=private");
+            b.Call("GoFromAddressBar");
+            b.WaitFor(() => Saved(b, "history").Any(x => x["url"] == Site + "news"));
+            var visit = Saved(b, "history")[0];
+            Assert.Equal(new[] { Site + "news", "Local news" }, new[] { visit["url"], visit["title"] });
+            Assert.DoesNotContain("private", File.ReadAllText(Path.Combine(b.Data, "history.json")));
+        }
+    }
+
+    [Fact]
+    public void CtrlDBookmarksCurrentPageOnce()
+    {
+        using (var b = Open())
+        {
+            Assert.True((bool)b.Call("HandleShortcut", Keys.Control | Keys.D));
+            b.Call("HandleShortcut", Keys.Control | Keys.D);
+            var saved = Saved(b, "bookmarks");
+            Assert.Equal(new[] { Site + "home", "Local home" }, new[] { saved.Single()["url"], saved[0]["title"] });
+            Assert.Equal("This page is already bookmarked · Ctrl+B", b.Status);
+        }
+    }
+
+    [Fact]
+    public void StartPageAddsAndClearsFavorites()
+    {
+        using (var b = Open())
+        {
+            b.Call("ShowCollections", "favorites");
+            b.WaitFor(() => b.Current.CoreWebView2.Source == "https://forge.local/start.html#favorites" && b.Current.CoreWebView2.DocumentTitle == "Start");
+            var page = b.On(() => b.Current.CoreWebView2);
+            Assert.Contains("<title>Start</title>", page.DocumentText);
+            Func<string> state = () => b.On(() => page.PostedMessages.LastOrDefault() ?? "");
+            Action<string> post = fields => page.PostMessageFromPage("{\"kind\":\"forge-start\"," + fields + "}");
+            post("\"action\":\"add-favorite\",\"title\":\"Local news\",\"url\":\"" + Site + "news\"");
+            b.WaitFor(() => Saved(b, "favorites").Any(x => x["url"] == Site + "news" && x["title"] == "Local news") && state().Contains("forge-start-state"));
+            b.On(() => page.PostedMessages.Clear());
+            post("\"action\":\"ready\"");
+            b.WaitFor(() => state().Contains("\"favorites\":[{\"title\":\"Local news\",\"url\":\"" + Site + "news\"}]"));
+            b.Answering("Yes", () => post("\"action\":\"clear-collection\",\"collection\":\"favorites\""));
+            b.WaitFor(() => File.ReadAllText(Path.Combine(b.Data, "favorites.json")) == "[]" && state().Contains("\"favorites\":[]"));
+        }
+    }
+
+    [Fact]
+    public void SettingsAreReadBackAfterRestart()
+    {
+        string data;
+        using (var b = Open())
+        {
+            data = b.Data;
+            b.Call("ShowBrowserSettings");
+            b.On(() =>
+            {
+                var all = Controls(b.Get<Form>("settingsWindow")).ToList();
+                Func<string, Control> named = n => all.First(c => c.AccessibleName == n || c.Text == n);
+                named("Homepage URL").Text = Site + "mine";
+                ((ComboBox)named("Search engine")).SelectedIndex = 5;
+                named("Custom HTTPS search address").Text = "https://find.example/?s=%s";
+                ((CheckBox)named("Address bar at bottom")).Checked = true;
+                ((Button)named("Save browsing preferences")).PerformClick();
+                ((ComboBox)named("Browser tone")).SelectedItem = "Light";
+                ((ComboBox)named("Colour palette")).SelectedItem = "Ocean";
+                ((Button)named("Save appearance")).PerformClick();
+                all.OfType<ComboBox>().First(c => c.Items.Contains("125%")).SelectedItem = "125%";
+                b.Get<Form>("settingsWindow").Close();
+            });
+        }
+        using (var b = new Browser(data))
+        {
+            b.WaitFor(() => b.Current.CoreWebView2.DocumentTitle == "Local mine");
+            Assert.Equal(new object[] { Site + "mine", 5, "https://find.example/?s=%s", true, 1.25, "Light", "Ocean", 1.25 },
+                new object[] { b.Get<string>("savedHome"), b.Get<int>("searchProvider"), b.Get<string>("customSearch"), b.Get<bool>("addressBarAtBottom"),
+                    b.Get<double>("defaultPageZoom"), b.Get<string>("browserTone"), b.Get<string>("browserPalette"), b.On(() => b.Current.ZoomFactor) });
+        }
+    }
+
+    static IEnumerable<Control> Controls(Control parent) { return parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Controls(c))); }
+
+    [Fact]
+    public void ContentFilterRefusesBlockedHost()
+    {
+        using (var b = Open())
+        {
+            b.On(() => b.Get<TextBox>("address").Text = "www.pornhub.com");
+            b.Call("GoFromAddressBar");
+            b.WaitFor(() => b.Status == "Blocked by the adult-content filter.");
+            Assert.Equal(Site + "home", b.On(() => b.Current.CoreWebView2.Source));
+            Assert.DoesNotContain(Saved(b, "history"), x => x["url"].Contains("pornhub"));
+        }
+    }
+
+    [Fact]
+    public void ShortcutsOpenCloseReopenTabsAndZoom()
+    {
+        using (var b = Open())
+        {
+            Func<int> count = () => b.On(() => b.Get<TabControl>("tabs").TabCount);
+            b.Call("HandleShortcut", Keys.Control | Keys.T);
+            b.WaitFor(() => count() == 2 && b.Current.CoreWebView2 != null && b.Current.CoreWebView2.Source == Site + "home");
+            b.Call("Navigate", Site + "other");
+            b.WaitFor(() => b.Current.CoreWebView2.DocumentTitle == "Local other");
+            b.Call("HandleShortcut", Keys.Control | Keys.W);
+            Assert.Equal(1, count());
+            b.Call("HandleShortcut", Keys.Control | Keys.Shift | Keys.T);
+            b.WaitFor(() => count() == 2 && b.Current.CoreWebView2 != null && b.Current.CoreWebView2.DocumentTitle == "Local other");
+            b.Call("HandleShortcut", Keys.Control | Keys.Oemplus);
+            Assert.Equal(1.1, b.On(() => b.Current.ZoomFactor), 3);
+            Assert.Equal("Page zoom · 110%", b.Status);
+        }
+    }
+}
