@@ -72,7 +72,7 @@ partial class ForgeBrowser : Form
         string path=Path.Combine(data,"visit-bonus.json"); DateTime last=DateTime.MinValue;
         // A missing or unreadable visit-bonus.json leaves last at MinValue, so the first probe
         // always runs.
-        try{Dictionary<string,object> old=json.Deserialize<Dictionary<string,object>>(File.ReadAllText(path)); DateTime.TryParse(C.S(old,"probedAt"),out last);}catch{}
+        try{Dictionary<string,object> old=json.Deserialize<Dictionary<string,object>>(File.ReadAllText(path)); DateTime.TryParse(C.S(old,"probedAt"),null,System.Globalization.DateTimeStyles.RoundtripKind,out last);}catch{}
         // The settings are serialized and parsed again so C.N reads them from a plain dictionary.
         int interval=C.N(json.Deserialize<Dictionary<string,object>>(json.Serialize(ForgeMissions.Settings(data))),"visitProbeMinutes");if(interval<1)interval=15;
         if(!force&&(DateTime.UtcNow-last).TotalMinutes<interval)return;

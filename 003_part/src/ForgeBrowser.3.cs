@@ -217,7 +217,7 @@ partial class ForgeBrowser : Form
         InitializeAppearance();
         InitializeAddressTools();
         InitializeUpdates();
-        Shown += delegate { InitializeAsync(); _ = CheckUpdatesAsync(false); };
+        Shown += delegate { InitializeAsync(); BeginUpdateCheck(); };
         FormClosing += delegate { System.Threading.Interlocked.Exchange(ref stopping, 1); };
         FormClosed += delegate { StopChatService(); };
     }

@@ -40,7 +40,7 @@ internal sealed class Browser : IDisposable
     /// <summary>Runs work, which opens a modal dialog, and presses the dialog's button with that text.</summary>
     public void Answering(string button, Action work)
     {
-        var presser = new Thread(() => Until(() => Application.OpenForms.Cast<Form>().Any(f => f != Form && f.Visible &&
+        var presser = new Thread(() => Until(() => Application.OpenForms.Cast<Form>().Any(f => f != Form && f.Visible && f.Modal &&
             (bool)f.Invoke((Func<bool>)(() => { var b = f.Controls.OfType<Button>().FirstOrDefault(x => x.Text.Replace("&", "") == button); if (b != null) b.PerformClick(); return b != null; })))));
         presser.Start();
         work();
