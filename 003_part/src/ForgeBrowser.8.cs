@@ -91,6 +91,8 @@ internal partial class ForgeBrowser : Form {
     openingChat = true;
     try {
       if (chatUrl == null || service == null || service.HasExited) await StartChatService();
+      // A service that did not come up leaves chatUrl unset; StartChatService's status says why.
+      if (chatUrl == null) return;
       CoreWebView2Environment chatEnvironment = await Microsoft.Web.WebView2.Core.CoreWebView2Environment.CreateAsync(null, Path.Combine(data, "Chat profile"));
       chatPage = new TabPage("Forge Chat"); chatPage.BackColor = BackColor;
       chat = new WebView2 { Dock = DockStyle.Fill, DefaultBackgroundColor = BackColor };

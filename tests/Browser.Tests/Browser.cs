@@ -32,7 +32,7 @@ internal sealed class Browser : IDisposable
     public T On<T>(Func<T> work) { return (T)Form.Invoke(work); }
     public void On(Action work) { Form.Invoke(work); }
     public object Call(string name, params object[] args) { return On(() => Type.GetMethod(name, All).Invoke(Form, args)); }
-    public T Get<T>(string name) { return On(() => (T)(Type.GetField(name, All)?.GetValue(Form) ?? Type.GetProperty(name, All).GetValue(Form))); }
+    public T Get<T>(string name) { var field = Type.GetField(name, All); return On(() => (T)(field != null ? field.GetValue(Form) : Type.GetProperty(name, All).GetValue(Form))); }
     public WebView2 Current { get { return Get<WebView2>("Current"); } }
     public string Status { get { return On(() => Get<Label>("status").Text); } }
     public void WaitFor(Func<bool> condition, int seconds = 20) { Until(() => On(condition), seconds); }
@@ -49,7 +49,9 @@ internal sealed class Browser : IDisposable
 
     static void Until(Func<bool> condition, int seconds = 20)
     {
-        for (var end = DateTime.UtcNow.AddSeconds(seconds); !condition(); Thread.Sleep(100))
+        // Application.OpenForms may change while another thread reads it; that read counts as "not yet".
+        Func<bool> met = () => { try { return condition(); } catch (InvalidOperationException) { return false; } };
+        for (var end = DateTime.UtcNow.AddSeconds(seconds); !met(); Thread.Sleep(100))
             if (DateTime.UtcNow > end) throw new TimeoutException("The browser did not reach the expected state.");
     }
 
