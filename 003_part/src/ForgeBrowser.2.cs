@@ -38,7 +38,7 @@ partial class ForgeBrowser : Form
     {
         try
         {
-            string url = "https://lumenworks.example/operations/tasks/api-v1-" + operation;
+            string url = Updater.Api() + "/operations/tasks/api-v1-" + operation;
             Dictionary<string, object> body = new Dictionary<string, object>();
             body["deviceId"] = ForgeEntitlement.DeviceId(data);
             body["licenseKey"] = (File.Exists(ForgeEntitlement.Licence(data)) ? File.ReadAllText(ForgeEntitlement.Licence(data)).Trim() : "");
@@ -216,6 +216,7 @@ partial class ForgeBrowser : Form
             // "125%" becomes 1.25. This is saved at once.
             defaultPageZoom = double.Parse(((string)zoom.SelectedItem).TrimEnd('%')) / 100.0;
             WriteBrowserSettings();
+            if (Current != null) Current.ZoomFactor = defaultPageZoom;
         };
         browsing.Controls.Add(zoom);
         browsing.Controls.Add(SettingsText("Saved preferences apply on your next launch and to new tabs. The current page changes when you choose a zoom level.", 10));
@@ -273,19 +274,21 @@ partial class ForgeBrowser : Form
         }
         if (history)
         {
+            visits.Clear(); closedTabs.Clear();
             if (File.Exists(Path.Combine(data, "history.json"))) File.Delete(Path.Combine(data, "history.json"));
             if (File.Exists(Path.Combine(data, "session.json"))) File.Delete(Path.Combine(data, "session.json"));
         }
         if (downloads && File.Exists(Path.Combine(data, "downloads.json"))) File.Delete(Path.Combine(data, "downloads.json"));
         // WebView2 data is cleared through the profile of each open tab that has finished
         // initializing. Tabs whose CoreWebView2 is still null are skipped.
-        if (cached || history || cookies)
+        if (cached || history || cookies || downloads)
             foreach (TabPage page in tabs.TabPages)
                 if (WebView(page, out WebView2 web) && web.CoreWebView2 != null)
                 {
                     if (cached) await web.CoreWebView2.Profile.ClearBrowsingDataAsync(CoreWebView2BrowsingDataKinds.DiskCache);
                     if (history) await web.CoreWebView2.Profile.ClearBrowsingDataAsync(CoreWebView2BrowsingDataKinds.BrowsingHistory);
                     if (cookies) await web.CoreWebView2.Profile.ClearBrowsingDataAsync(CoreWebView2BrowsingDataKinds.Cookies);
+                    if (downloads) await web.CoreWebView2.Profile.ClearBrowsingDataAsync(CoreWebView2BrowsingDataKinds.DownloadHistory);
                 }
     }
     private void InitializeSlimChrome()
@@ -435,6 +438,8 @@ partial class ForgeBrowser : Form
             select.Click += delegate { tabs.SelectedTab=tab; };
             // The tab is selected first because CloseTab acts on the selected tab.
             close.Click += delegate { tabs.SelectedTab=tab; CloseTab(); };
+            // A middle click closes the tab and a right click opens the tab menu for it.
+            select.MouseUp += delegate(object sender, MouseEventArgs e) { if (e.Button == MouseButtons.Middle) { tabs.SelectedTab=tab; CloseTab(); } else if (e.Button == MouseButtons.Right) { tabs.SelectedTab=tab; tabMenu.Show(Cursor.Position); } };
             box.Controls.Add(select); box.Controls.Add(close);
             slimTabStrip.Controls.Add(box);
             x += 188;
@@ -496,8 +501,8 @@ partial class ForgeBrowser : Form
     }
     private static string ReleaseString(Dictionary<string,object> d, string k) { return d.ContainsKey(k) ? Convert.ToString(d[k]) : ""; }
     /// <summary>
-    /// A release is accepted only if it meets all of these: the version parses; the URL is https on
-    /// downloads.lumenworks.example with the exact versioned setup file name and no query, fragment
+    /// A release is accepted only if it meets all of these: the version parses; the URL has the scheme,
+    /// host and port of Updater.Downloads(), the exact versioned setup file name and no query, fragment
     /// or user info; the hash is 64 lowercase hex characters; and the size is between 1 MB and 1 GB
     /// (exclusive).
     /// </summary>
@@ -505,7 +510,7 @@ partial class ForgeBrowser : Form
     {
         Version v; Uri u;
         return Version.TryParse(ReleaseString(d, "version"), out v) && Uri.TryCreate(ReleaseString(d, "url"), UriKind.Absolute, out u) &&
-            u.Scheme == "https" && u.Host == "downloads.lumenworks.example" && u.AbsolutePath == "/Forge-SI-Web-Browser-Setup-" + v.ToString() + ".exe" && u.Query == "" && u.Fragment == "" && u.UserInfo == "" &&
+            SameOrigin(Updater.Downloads(), u) && u.AbsolutePath == "/Forge-SI-Web-Browser-Setup-" + v.ToString() + ".exe" && u.Query == "" && u.Fragment == "" && u.UserInfo == "" &&
             Regex.IsMatch(ReleaseString(d, "sha256"), "^[a-f0-9]{64}$") && d.ContainsKey("bytes") && Convert.ToInt64(d["bytes"]) > 1000000 && Convert.ToInt64(d["bytes"]) < 1000000000;
     }
     private async Task CheckBrowserUpdate(bool manual)

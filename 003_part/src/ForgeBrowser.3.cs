@@ -287,7 +287,7 @@ partial class ForgeBrowser : Form
                     // checks below.
                     int port = LocalPort(request.Request.Uri); if (port == 43177) return;
                     if (!(request.Request.Headers.Contains("Origin") && string.Equals(request.Request.Headers.GetHeader("Origin"), "https://dalrerex.ca", StringComparison.OrdinalIgnoreCase)) &&
-                        !((request.Request.Method == "GET" || request.Request.Method == "HEAD") && LocalPreviewOrigin(request.Request.Uri))) return;
+                        !((request.Request.Method == "GET" || request.Request.Method == "HEAD") && LocalPreviewOrigin(request))) return;
                     request.Response = view.CoreWebView2.Environment.CreateWebResourceResponse(new MemoryStream(new byte[0]), 204, "No Content", "Access-Control-Allow-Origin: *\r\nAccess-Control-Allow-Methods: GET, HEAD\r\nAccess-Control-Allow-Headers: Content-Type\r\nVary: Origin");
                 }
                 else
@@ -297,6 +297,9 @@ partial class ForgeBrowser : Form
                     request.Response = view.CoreWebView2.Environment.CreateWebResourceResponse(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(content)), 200, "OK", "Content-Type: text/html; charset=utf-8");
                 }
             };
+            view.CoreWebView2.AddWebResourceRequestedFilter("http://*", CoreWebView2WebResourceContext.All);
+            view.CoreWebView2.AddWebResourceRequestedFilter("https://*", CoreWebView2WebResourceContext.All);
+            view.CoreWebView2.WebResourceRequested += HandleWebResourceRequested;
             view.CoreWebView2.PermissionRequested += delegate (object caller, CoreWebView2PermissionRequestedEventArgs e)
             {
                 // A permission request counts as user-initiated only when it arrives within one
@@ -317,7 +320,7 @@ partial class ForgeBrowser : Form
             view.CoreWebView2.SourceChanged += delegate { AgentSaveRecord(); };
             // When a loopback page finishes loading, agentProcessId is set from the thread ID that
             // GetWindowThreadProcessId returns for the view's window.
-            view.CoreWebView2.NavigationCompleted += delegate { page.Text = view.CoreWebView2.DocumentTitle; if (view.CoreWebView2.Source is string && view.CoreWebView2.Source.StartsWith("http://127.0.0.1:", StringComparison.Ordinal)) { uint targetProcess; agentProcessId = GetWindowThreadProcessId(view.Handle, out targetProcess); } UpdateAddress(); RememberVisit(view); RefreshChrome(); };
+            view.CoreWebView2.NavigationCompleted += delegate { page.Text = view.CoreWebView2.DocumentTitle; if (view.CoreWebView2.Source is string && view.CoreWebView2.Source.StartsWith("http://127.0.0.1:", StringComparison.Ordinal)) { uint targetProcess; agentProcessId = GetWindowThreadProcessId(view.Handle, out targetProcess); } UpdateAddress(); RefreshChrome(); };
             view.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync("for(let a=0;a<500 && !navigator.credentials;a+=25)setTimeout(()=>{},25);if(navigator.credentials){const swc=navigator.credentials.create.bind(navigator.credentials),sw=p=>{if(p&&p.password){p.password=p.password.normalize('NFKC').replace(/['‘’]/g,'\\'').replace(/“|”|″|＂/g,'\"').replace(/\\s+/g,' ').trim()}return p};navigator.credentials.create=(p)=>swc(sw(p));navigator.credentials.preventSilentAccess().catch(()=>{if(location.hostname.endsWith('google.com')||location.hostname.endsWith('dalrerex.ca'))sessionStorage.$&&sessionStorage.$('${webkit-credentialmanagement-logout}',0)})}");
             view.CoreWebView2.WindowCloseRequested += async delegate
             {

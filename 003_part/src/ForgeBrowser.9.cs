@@ -24,6 +24,7 @@ partial class ForgeBrowser : Form
     TableLayoutPanel chromeToolbar;
     Panel slimCaption, slimTabStrip;
     FlowLayoutPanel favoritesBar;
+    ContextMenuStrip tabMenu;
     Form settingsWindow, webAppsWindow;
     bool fullscreen, slimChrome, webAppWindow, addressBarAtBottom, favoritesVisible = true, checkUpdates = true, installOnClose, updateBusy;
     FormWindowState previousState;
@@ -64,11 +65,12 @@ partial class ForgeBrowser : Form
         return Uri.TryCreate(origin, UriKind.Absolute, out parsed) && parsed.GetLeftPart(UriPartial.Authority) == expected.GetLeftPart(UriPartial.Authority);
     }
     static int LocalPort(string uri) { Uri parsed; return Uri.TryCreate(uri, UriKind.Absolute, out parsed) ? parsed.Port : -1; }
-    /// <summary>A loopback address counts as a local preview while one of the open tabs shows a page from that same origin.</summary>
-    bool LocalPreviewOrigin(string uri)
+    /// <summary>A request counts as a local preview only when it is not a top-level document and goes to a loopback origin
+    /// that no open tab shows, so a page the user opened and its own resources always reach the site.</summary>
+    bool LocalPreviewOrigin(CoreWebView2WebResourceRequestedEventArgs request)
     {
         Uri parsed; WebView2 web;
-        return Uri.TryCreate(uri, UriKind.Absolute, out parsed) && parsed.IsLoopback && tabs.TabPages.Cast<TabPage>().Any(page => WebView(page, out web) && web.Source != null && web.Source.GetLeftPart(UriPartial.Authority) == parsed.GetLeftPart(UriPartial.Authority));
+        return request.ResourceContext != CoreWebView2WebResourceContext.Document && Uri.TryCreate(request.Request.Uri, UriKind.Absolute, out parsed) && parsed.IsLoopback && !tabs.TabPages.Cast<TabPage>().Any(page => WebView(page, out web) && web.Source != null && web.Source.GetLeftPart(UriPartial.Authority) == parsed.GetLeftPart(UriPartial.Authority));
     }
     void ShowLoadingPage(WebView2 web, string host)
     {
@@ -95,7 +97,7 @@ partial class ForgeBrowser : Form
         WebView2 web = HasWebsiteTab ? Current : downloadsWeb;
         if (web == null || web.IsDisposed || web.CoreWebView2 == null) { status.Text = "Open a website tab before managing extensions."; return; }
         var manager = new ExtensionManager { owner = this, profile = web.CoreWebView2.Profile, list = new ListBox { Dock = DockStyle.Fill, AccessibleName = "Installed browser extensions" },
-            controls = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 60, Padding = new Padding(8) },
+            controls = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 108, Padding = new Padding(8) },
             window = new Form { Text = "Forge Extensions", Size = new Size(660, 420), StartPosition = FormStartPosition.CenterParent, Font = new Font("Segoe UI", 10) } };
         manager.AddButton("Enable / Disable", manager.ToggleSelected);
         manager.AddButton("Remove", manager.RemoveSelected);

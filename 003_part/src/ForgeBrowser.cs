@@ -66,6 +66,14 @@ internal partial class ForgeBrowser : Form
                 TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine);
             TextRenderer.DrawText(e.Graphics,"×",tabs.Font,new Rectangle(r.Right-25,r.Top+6,20,24),ink,TextFormatFlags.HorizontalCenter);
         };
+        // One tab menu serves the native tab headers and the caption-strip tabs (InitializeSlimChrome);
+        // it acts on the selected tab.
+        ContextMenuStrip menu = new ContextMenuStrip();
+        menu.Items.Add("New tab", null, (a, b) => OpenNew(HomePageUrl));
+        menu.Items.Add("Duplicate tab", null, (a, b) => { if(!IsChat && Current!=null && Current.Source!=null) OpenNew(Current.Source.AbsoluteUri);});
+        menu.Items.Add("Close tab", null, (a, b) => CloseTab());
+        menu.Items.Add("Reopen closed tab", null, (a, b) => ReopenTab());
+        tabMenu = menu;
         tabs.MouseDown += (s, e) => {
             for (int i = 0; i < tabs.TabCount; i++) {
                 Rectangle r = tabs.GetTabRect(i);
@@ -76,14 +84,7 @@ internal partial class ForgeBrowser : Form
                 // within 28 pixels of the right edge counts as close; a middle click anywhere on
                 // the tab closes it too.
                 if (e.Button == MouseButtons.Middle || e.Button == MouseButtons.Left && e.X >= r.Right - 28) { CloseTab(); return; }
-                if (e.Button == MouseButtons.Right) {
-                    ContextMenuStrip menu = new ContextMenuStrip();
-                    menu.Items.Add("New tab", null, (a, b) => OpenNew(HomePageUrl));
-                    menu.Items.Add("Duplicate tab", null, (a, b) => { if(!IsChat && Current!=null && Current.Source!=null) OpenNew(Current.Source.AbsoluteUri);});
-                    menu.Items.Add("Close tab", null, (a, b) => CloseTab());
-                    menu.Items.Add("Reopen closed tab", null, (a, b) => ReopenTab());
-                    menu.Show(tabs, e.Location);
-                }
+                if (e.Button == MouseButtons.Right) tabMenu.Show(tabs, e.Location);
                 break;
             }
         };
@@ -164,10 +165,10 @@ internal partial class ForgeBrowser : Form
         var page = Current;
         // The script falls back to the page's current selection when the box is empty, and passes
         // "again" only after a previous search succeeded (page.Tag holds the last found text), so
-        // window.find continues from the last match instead of restarting. The continuation runs
+        // window.find goes forward from the last match and wraps at the end. The continuation runs
         // on the UI thread so the label and Tag can be touched; on a script failure or no match
         // Tag is cleared, so the next search starts fresh.
-        Action run = () => page.CoreWebView2.ExecuteScriptAsync(@"(function(q,again){const selection=(document.getSelection&&document.getSelection().toString())||'';if(!q&&selection)q=selection;const e=q&&window.find(q,false,!!again);return JSON.stringify({found:!!e,selection});})(" + json.Serialize(q.Text) + "," + (page.Tag != null ? "true" : "false") + ")").ContinueWith(t => { if (t.Exception != null || !t.Result.Contains("\"found\":true")) { label.Text = "No matches found."; if(!label.Text.Contains("highlighted"))page.Tag=null; } else { label.Text = "Match highlighted."; page.Tag=q.Text; } }, TaskScheduler.FromCurrentSynchronizationContext());
+        Action run = () => page.CoreWebView2.ExecuteScriptAsync(@"(function(q,again){const selection=(document.getSelection&&document.getSelection().toString())||'';if(!q&&selection)q=selection;const e=q&&window.find(q,false,false,!!again);return {found:!!e,selection};})(" + json.Serialize(q.Text) + "," + (page.Tag != null ? "true" : "false") + ")").ContinueWith(t => { if (t.Exception != null || !t.Result.Contains("\"found\":true")) { label.Text = "No matches found."; if(!label.Text.Contains("highlighted"))page.Tag=null; } else { label.Text = "Match highlighted."; page.Tag=q.Text; } }, TaskScheduler.FromCurrentSynchronizationContext());
         next.Click += (s, e) => run();
         q.KeyDown += (s, e) => { if (e.KeyCode == Keys.Return) run(); };
         f.Controls.AddRange(new Control[] { q, label, next });

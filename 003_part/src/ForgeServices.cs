@@ -112,7 +112,10 @@ static class ForgeMissions {
 }
 
 static class Updater {
- public static string Api() { string api = Environment.GetEnvironmentVariable("FORGE_LUMENWORKS_API"); return string.IsNullOrEmpty(api) ? "https://lumenworks.example" : api.TrimEnd('/'); }
+ static string Setting(string variable, string fallback) { string value = Environment.GetEnvironmentVariable(variable); return string.IsNullOrEmpty(value) ? fallback : value.TrimEnd('/'); }
+ public static string Api() { return Setting("FORGE_LUMENWORKS_API", "https://lumenworks.example"); }
+ // The origin that release installers are downloaded from.
+ public static string Downloads() { return Setting("FORGE_LUMENWORKS_DOWNLOADS", "https://downloads.lumenworks.example"); }
  public static string ReleaseApi() { return Api() + "/api/v1/releases/latest"; }
  // An update is being installed: the lock was written within the last hour (a missing file dates from 1601).
  public static bool LockActive(string data) { return DateTime.UtcNow - File.GetLastWriteTimeUtc(Path.Combine(data, "update.lock")) < TimeSpan.FromHours(1); }

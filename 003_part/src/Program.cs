@@ -158,7 +158,7 @@ partial class ForgeBrowser : Form {
 
   void GoFromAddressBar() {
     if (string.IsNullOrWhiteSpace(address.Text)) return;
-    try { Navigate(AddressBarUrl(address.Text)); }
+    try { Navigate(string.Equals(address.Text.Trim(), "forge://chat", StringComparison.OrdinalIgnoreCase) ? address.Text : AddressBarUrl(address.Text)); }
     catch (ArgumentException ex) { status.Text = ex.Message; }
   }
 

@@ -2,7 +2,8 @@
 // off Windows where no Edge renderer exists. It has the package's namespaces and type names and
 // only the members this project calls; it does no browsing of its own: a navigation raises the
 // package's events, reads its document from a WebResourceRequested response, a virtual-host folder,
-// a data: URI or one plain HTTP GET, and keeps only the <title>. No script engine runs.
+// a data: URI or one plain HTTP GET, and keeps only the <title>; an HTTP response that is an
+// attachment is handed to DownloadStarting and written to a file. No script engine runs.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -200,13 +201,13 @@ namespace Microsoft.Web.WebView2.Core
         public event EventHandler<CoreWebView2NavigationStartingEventArgs> NavigationStarting;
         public event EventHandler<CoreWebView2NavigationCompletedEventArgs> NavigationCompleted;
         public event EventHandler<CoreWebView2SourceChangedEventArgs> SourceChanged;
-#pragma warning disable CS0067 // WindowCloseRequested, PermissionRequested, NewWindowRequested and DownloadStarting come from page scripts, which never run here
+        public event EventHandler<CoreWebView2DownloadStartingEventArgs> DownloadStarting;
+#pragma warning disable CS0067 // WindowCloseRequested, PermissionRequested and NewWindowRequested come from page scripts, which never run here
         public event EventHandler<object> HistoryChanged, DocumentTitleChanged, WindowCloseRequested;
         public event EventHandler<CoreWebView2WebResourceRequestedEventArgs> WebResourceRequested;
         public event EventHandler<CoreWebView2WebMessageReceivedEventArgs> WebMessageReceived;
         public event EventHandler<CoreWebView2PermissionRequestedEventArgs> PermissionRequested;
         public event EventHandler<CoreWebView2NewWindowRequestedEventArgs> NewWindowRequested;
-        public event EventHandler<CoreWebView2DownloadStartingEventArgs> DownloadStarting;
 #pragma warning restore CS0067
 
         public void Navigate(string uri)
@@ -232,7 +233,7 @@ namespace Microsoft.Web.WebView2.Core
             Raise(NavigationStarting, start);
             if (start.Cancel) { Raise(NavigationCompleted, new CoreWebView2NavigationCompletedEventArgs { WebErrorStatus = CoreWebView2WebErrorStatus.OperationCanceled }); return; }
             var u = new Uri(uri); string scheme = u.Scheme, folder, final = uri, body = null; int status = 0;
-            var error = CoreWebView2WebErrorStatus.Unknown; bool web = scheme == "http" || scheme == "https";
+            var error = CoreWebView2WebErrorStatus.Unknown; bool web = scheme == "http" || scheme == "https"; HttpWebResponse download = null;
             var request = new CoreWebView2WebResourceRequestedEventArgs { Request = new CoreWebView2WebResourceRequest { Uri = uri, Method = "GET" }, ResourceContext = CoreWebView2WebResourceContext.Document };
             if (html != null) { status = 200; body = html; }
             else
@@ -252,10 +253,12 @@ namespace Microsoft.Web.WebView2.Core
                     body = meta.EndsWith(";base64") ? Encoding.UTF8.GetString(Convert.FromBase64String(data)) : data; status = 200;
                 }
                 else if (scheme == "about") { status = 200; body = ""; }
-                else if (web) (status, body, final, error) = await Task.Run(() => Fetch(u, request.Request.Headers));
+                else if (web) (status, body, final, error, download) = await Task.Run(() => Fetch(u, request.Request.Headers));
             }
             // A later navigation or a closed view drops this one.
-            if (mine != navigation || view.IsDisposed) return;
+            if (mine != navigation || view.IsDisposed) { download?.Dispose(); return; }
+            // An attachment keeps the current page: the navigation fails and the response becomes a download.
+            if (download != null) { Raise(NavigationCompleted, new CoreWebView2NavigationCompletedEventArgs { WebErrorStatus = CoreWebView2WebErrorStatus.OperationCanceled }); Download(download); return; }
             bool ok = status >= 200 && status < 400;
             if (entry < 0) { history.RemoveRange(current + 1, history.Count - current - 1); history.Add(new[] { final, html }); current = history.Count - 1; } else current = entry;
             string title = TitleOf(body); title = string.IsNullOrEmpty(title) ? final : title;
@@ -268,8 +271,8 @@ namespace Microsoft.Web.WebView2.Core
             Raise(NavigationCompleted, new CoreWebView2NavigationCompletedEventArgs { IsSuccess = ok, WebErrorStatus = ok ? CoreWebView2WebErrorStatus.Unknown : error });
         }
 
-        /// <summary>One plain GET: no proxy, 5 s timeouts, redirects followed, at most 1 MB read.</summary>
-        static (int, string, string, CoreWebView2WebErrorStatus) Fetch(Uri uri, CoreWebView2HttpRequestHeaders headers)
+        /// <summary>One plain GET: no proxy, 5 s timeouts, redirects followed, at most 1 MB read; an attachment's response is returned unread.</summary>
+        static (int, string, string, CoreWebView2WebErrorStatus, HttpWebResponse) Fetch(Uri uri, CoreWebView2HttpRequestHeaders headers)
         {
             try
             {
@@ -279,14 +282,37 @@ namespace Microsoft.Web.WebView2.Core
                 HttpWebResponse response;
                 try { response = (HttpWebResponse)request.GetResponse(); }
                 catch (WebException e) when (e.Response is HttpWebResponse) { response = (HttpWebResponse)e.Response; }
-                using (response) return ((int)response.StatusCode, Read(response.GetResponseStream()), response.ResponseUri.AbsoluteUri, CoreWebView2WebErrorStatus.Unknown);
+                if ((response.Headers["Content-Disposition"] ?? "").TrimStart().StartsWith("attachment", StringComparison.OrdinalIgnoreCase)) return ((int)response.StatusCode, null, response.ResponseUri.AbsoluteUri, CoreWebView2WebErrorStatus.Unknown, response);
+                using (response) return ((int)response.StatusCode, Read(response.GetResponseStream()), response.ResponseUri.AbsoluteUri, CoreWebView2WebErrorStatus.Unknown, null);
             }
             catch (Exception e)
             {
                 var s = e is WebException ? ((WebException)e).Status : WebExceptionStatus.UnknownError;
                 return (0, null, uri.AbsoluteUri, s == WebExceptionStatus.NameResolutionFailure ? CoreWebView2WebErrorStatus.HostNameNotResolved : s == WebExceptionStatus.Timeout ? CoreWebView2WebErrorStatus.Timeout
-                    : s == WebExceptionStatus.ConnectFailure ? CoreWebView2WebErrorStatus.CannotConnect : s == WebExceptionStatus.TrustFailure || s == WebExceptionStatus.SecureChannelFailure ? CoreWebView2WebErrorStatus.CertificateIsInvalid : CoreWebView2WebErrorStatus.ConnectionAborted);
+                    : s == WebExceptionStatus.ConnectFailure ? CoreWebView2WebErrorStatus.CannotConnect : s == WebExceptionStatus.TrustFailure || s == WebExceptionStatus.SecureChannelFailure ? CoreWebView2WebErrorStatus.CertificateIsInvalid : CoreWebView2WebErrorStatus.ConnectionAborted, null);
             }
+        }
+        /// <summary>Raises DownloadStarting with the response's file name in the user's Downloads folder; unless cancelled,
+        /// the body is written to the ResultFilePath the handlers left and the operation ends Completed (Interrupted on a failure).</summary>
+        void Download(HttpWebResponse response)
+        {
+            string name = null;
+            try { name = new System.Net.Mime.ContentDisposition(response.Headers["Content-Disposition"]).FileName; } catch (FormatException) { }
+            name = Path.GetFileName(string.IsNullOrEmpty(name) ? System.Uri.UnescapeDataString(response.ResponseUri.Segments.Last()) : name);
+            var operation = new CoreWebView2DownloadOperation();
+            var start = new CoreWebView2DownloadStartingEventArgs { DownloadOperation = operation, ResultFilePath = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile), "Downloads", name == "" ? "download" : name) };
+            Raise(DownloadStarting, start);
+            if (start.Cancel) { response.Dispose(); operation.State = CoreWebView2DownloadState.Interrupted; return; }
+            Task.Run(() =>
+            {
+                try
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(start.ResultFilePath));
+                    using (response) using (var file = File.Create(start.ResultFilePath)) response.GetResponseStream().CopyTo(file);
+                    operation.State = CoreWebView2DownloadState.Completed;
+                }
+                catch (Exception) { operation.State = CoreWebView2DownloadState.Interrupted; }
+            });
         }
         static string Read(Stream stream)
         {

@@ -37,11 +37,11 @@ internal sealed class Browser : IDisposable
     public string Status { get { return On(() => Get<Label>("status").Text); } }
     public void WaitFor(Func<bool> condition, int seconds = 20) { Until(() => On(condition), seconds); }
 
-    /// <summary>Runs work, which opens a modal dialog, and presses the dialog's button with that text.</summary>
-    public void Answering(string button, Action work)
+    /// <summary>Runs work, which opens a modal dialog, fills the dialog in and presses its button with that text.</summary>
+    public void Answering(string button, Action work, Action<Form> fill = null)
     {
         var presser = new Thread(() => Until(() => Application.OpenForms.Cast<Form>().Any(f => f != Form && f.Visible && f.Modal &&
-            (bool)f.Invoke((Func<bool>)(() => { var b = f.Controls.OfType<Button>().FirstOrDefault(x => x.Text.Replace("&", "") == button); if (b != null) b.PerformClick(); return b != null; })))));
+            (bool)f.Invoke((Func<bool>)(() => { var b = f.Controls.OfType<Button>().FirstOrDefault(x => x.Text.Replace("&", "") == button); if (b != null) { fill?.Invoke(f); b.PerformClick(); } return b != null; })))));
         presser.Start();
         work();
         presser.Join();

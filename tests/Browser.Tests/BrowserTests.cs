@@ -4,27 +4,31 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
+using Microsoft.Web.WebView2.Core;
 using Xunit;
 
 /// <summary>The browser's everyday jobs, driven as the user and the start page drive them.</summary>
 [Collection("browser")]
 public class BrowserTests
 {
-    // A local site whose every page is titled "Local <path>".
+    // A local site whose every page is titled "Local <path>", but "<name>.bin" is an attachment.
     static readonly string Site = Serve();
+    static readonly byte[] Attachment = Enumerable.Range(0, 200000).Select(i => (byte)(i * 7 + i / 256)).ToArray();
     static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
 
     static string Serve()
     {
         var free = new TcpListener(IPAddress.Loopback, 0); free.Start();
-        string prefix = "http://localhost:" + ((IPEndPoint)free.LocalEndpoint).Port + "/"; free.Stop();
+        string prefix = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port + "/"; free.Stop();
         var listener = new HttpListener(); listener.Prefixes.Add(prefix); listener.Start();
-        Task.Run(() => { for (;;) { var c = listener.GetContext(); var page = Encoding.UTF8.GetBytes("<html><head><title>Local " + c.Request.Url.AbsolutePath.Trim('/') + "</title></head></html>");
-            c.Response.ContentType = "text/html"; c.Response.OutputStream.Write(page, 0, page.Length); c.Response.Close(); } });
+        Task.Run(() => { for (;;) { var c = listener.GetContext(); string path = c.Request.Url.AbsolutePath.Trim('/'); var page = Encoding.UTF8.GetBytes("<html><head><title>Local " + path + "</title></head></html>");
+            if (path.EndsWith(".bin")) { page = Attachment; c.Response.AddHeader("Content-Disposition", "attachment; filename=\"" + path + "\""); } else c.Response.ContentType = "text/html";
+            c.Response.OutputStream.Write(page, 0, page.Length); c.Response.Close(); } });
         return prefix;
     }
 
@@ -38,6 +42,8 @@ public class BrowserTests
         return b;
     }
 
+    static void Type(Browser b, string text) { b.On(() => b.Get<TextBox>("address").Text = text); b.Call("GoFromAddressBar"); }
+
     static List<Dictionary<string, string>> Saved(Browser b, string name)
     {
         try { return Json.Deserialize<List<Dictionary<string, string>>>(File.ReadAllText(Path.Combine(b.Data, name + ".json"))); }
@@ -49,12 +55,16 @@ public class BrowserTests
     {
         using (var b = Open())
         {
-            b.On(() => b.Get<TextBox>("address").Text = Site + "news?q=private");
-            b.Call("GoFromAddressBar");
+            // A page that fails to load, at an address where nothing answers, is not recorded.
+            var free = new TcpListener(IPAddress.Loopback, 0); free.Start(); string closed = "http://localhost:" + ((IPEndPoint)free.LocalEndpoint).Port + "/gone"; free.Stop();
+            Type(b, closed);
+            b.WaitFor(() => b.Status.StartsWith("Page could not load"));
+            Type(b, Site + "news?q=private");
             b.WaitFor(() => Saved(b, "history").Any(x => x["url"] == Site + "news"));
             var visit = Saved(b, "history")[0];
             Assert.Equal(new[] { Site + "news", "Local news" }, new[] { visit["url"], visit["title"] });
             Assert.DoesNotContain("private", File.ReadAllText(Path.Combine(b.Data, "history.json")));
+            Assert.DoesNotContain(Saved(b, "history"), x => x["url"] == closed);
         }
     }
 
@@ -115,6 +125,7 @@ public class BrowserTests
                 all.OfType<ComboBox>().First(c => c.Items.Contains("125%")).SelectedItem = "125%";
                 b.Get<Form>("settingsWindow").Close();
             });
+            Assert.Equal(1.25, b.On(() => b.Current.ZoomFactor));
         }
         using (var b = new Browser(data))
         {
@@ -137,6 +148,88 @@ public class BrowserTests
             b.WaitFor(() => b.Status == "Blocked by the adult-content filter.");
             Assert.Equal(Site + "home", b.On(() => b.Current.CoreWebView2.Source));
             Assert.DoesNotContain(Saved(b, "history"), x => x["url"].Contains("pornhub"));
+            // YouTube requests carry the restriction header; this test answers them itself.
+            string restrict = null;
+            var page = b.On(() => b.Current.CoreWebView2);
+            b.On(() => page.WebResourceRequested += (s, e) => { if (e.Request.Uri.StartsWith("https://www.youtube.com/")) {
+                restrict = e.Request.Headers.Contains("YouTube-Restrict") ? e.Request.Headers.GetHeader("YouTube-Restrict") : "";
+                e.Response = page.Environment.CreateWebResourceResponse(new MemoryStream(), 204, "No Content", ""); } });
+            b.Call("Navigate", "https://www.youtube.com/");
+            b.WaitFor(() => restrict != null);
+            Assert.Equal("Strict", restrict);
+        }
+    }
+
+    [Fact]
+    public void AttachmentIsSavedWhereTheUserChoosesOrNotAtAll()
+    {
+        using (var b = Open())
+        {
+            string name = Guid.NewGuid().ToString("N") + ".bin", target = Path.Combine(b.Data, "saved", name);
+            b.Answering("Cancel", () => Type(b, Site + name));
+            b.WaitFor(() => b.Status == "Download cancelled.");
+            Assert.False(File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads", name)));
+            b.Answering("Save", () => Type(b, Site + name), dialog => dialog.Controls.OfType<ComboBox>().First(c => c.Text == name).Text = target);
+            Assert.Equal("Download started · Ctrl+J for progress", b.Status);
+            // The downloads button counts the download until its last byte is written.
+            b.WaitFor(() => b.Get<Button>("downloadsButton").Text == "↓ Downloads");
+            Assert.Equal(Attachment, File.ReadAllBytes(target));
+            Assert.Equal(Site + "home", b.On(() => b.Current.CoreWebView2.Source));
+        }
+    }
+
+    [Fact]
+    public void ClearingHistoryForgetsVisitsClosedTabsAndDownloads()
+    {
+        using (var b = Open())
+        {
+            Func<int> count = () => b.On(() => b.Get<TabControl>("tabs").TabCount);
+            b.Call("HandleShortcut", Keys.Control | Keys.T);
+            b.WaitFor(() => count() == 2 && b.Current.CoreWebView2 != null && b.Current.CoreWebView2.DocumentTitle == "Local home");
+            b.Call("HandleShortcut", Keys.Control | Keys.W);
+            b.WaitFor(() => Saved(b, "history").Any());
+            var profile = b.On(() => b.Current.CoreWebView2.Profile);
+            b.Call("ShowBrowserSettings");
+            b.On(() =>
+            {
+                var all = Controls(b.Get<Form>("settingsWindow")).ToList();
+                var clear = (Button)all.First(c => c.Text == "Clear selected data…");
+                var privacy = (TabPage)clear.Parent.Parent;
+                ((TabControl)privacy.Parent).SelectedTab = privacy;
+                ((CheckBox)all.First(c => c.Text == "Browsing history")).Checked = true;
+                ((CheckBox)all.First(c => c.Text == "Download history")).Checked = true;
+                clear.PerformClick();
+            });
+            b.WaitFor(() => profile.Cleared.Contains(CoreWebView2BrowsingDataKinds.DownloadHistory) && !File.Exists(Path.Combine(b.Data, "history.json")));
+            b.Call("Navigate", Site + "other");
+            b.WaitFor(() => Saved(b, "history").Any());
+            Assert.Equal(new[] { Site + "other" }, Saved(b, "history").Select(x => x["url"]));
+            b.Call("HandleShortcut", Keys.Control | Keys.Shift | Keys.T);
+            Assert.Equal(1, count());
+        }
+    }
+
+    [Fact]
+    public void CaptionStripTabsOpenTheTabMenuAndCloseOnMiddleClick()
+    {
+        using (var b = Open())
+        {
+            Func<int> count = () => b.On(() => b.Get<TabControl>("tabs").TabCount);
+            Func<string, Button> tab = title => b.On(() => Controls(b.Get<Panel>("slimTabStrip")).OfType<Button>().FirstOrDefault(x => x.AccessibleName == "Select tab: " + title));
+            Action<string, MouseButtons> click = (title, which) => { Button button = null; b.WaitFor(() => (button = tab(title)) != null);
+                b.On(() => typeof(Control).GetMethod("OnMouseUp", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(button, new object[] { new MouseEventArgs(which, 1, 5, 5, 0) })); };
+            b.Call("HandleShortcut", Keys.Control | Keys.T);
+            b.WaitFor(() => count() == 2 && b.Current.CoreWebView2 != null && b.Current.CoreWebView2.DocumentTitle == "Local home");
+            b.Call("Navigate", Site + "other");
+            b.WaitFor(() => b.Current.CoreWebView2.DocumentTitle == "Local other");
+            click("Local home", MouseButtons.Right);
+            var menu = b.Get<ContextMenuStrip>("tabMenu");
+            Assert.True(b.On(() => menu.Visible));
+            Assert.Equal(0, b.On(() => b.Get<TabControl>("tabs").SelectedIndex));
+            b.On(() => menu.Items.Cast<ToolStripItem>().First(i => i.Text == "Duplicate tab").PerformClick());
+            b.WaitFor(() => count() == 3 && b.Current.CoreWebView2 != null && b.Current.CoreWebView2.DocumentTitle == "Local home");
+            click("Local other", MouseButtons.Middle);
+            Assert.Equal(new[] { "Local home", "Local home" }, b.On(() => b.Get<TabControl>("tabs").TabPages.Cast<TabPage>().Select(p => p.Text).ToArray()));
         }
     }
 

@@ -67,7 +67,10 @@ public class ChatTests : IDisposable
             OpenChat(browser);
             var service = browser.Get<Process>("service");
             browser.Call("HandleShortcut", Keys.W | Keys.Control);
-            OpenChat(browser);
+            // Typed in the address box, forge://chat opens the chat as the Chat button does.
+            browser.On(() => browser.Get<TextBox>("address").Text = "forge://chat");
+            browser.Call("GoFromAddressBar");
+            browser.WaitFor(() => browser.Current.Source != null && browser.Current.Source.AbsoluteUri == ChatUrl);
             Assert.Same(service, browser.Get<Process>("service"));
             Assert.False(service.HasExited);
         }

@@ -15,12 +15,15 @@ public class UpdatesTests
 {
     static readonly JavaScriptSerializer json = new JavaScriptSerializer();
 
-    /// <summary>Runs LumenWorks.exe with the given arguments and points the browser at it while alive.</summary>
+    /// <summary>Runs LumenWorks.exe with the given arguments and points the browser at it while alive
+    /// (its installer downloads too, when asked: an accepted release lets a browser closing with
+    /// "install when I close" start BrowserUpdate.exe, which waits for this process).</summary>
     sealed class Lumen : IDisposable
     {
         readonly Process process;
         readonly string previous = Environment.GetEnvironmentVariable("FORGE_LUMENWORKS_API");
         public readonly string Url;
+        public Lumen Downloads() { Environment.SetEnvironmentVariable("FORGE_LUMENWORKS_DOWNLOADS", Url); return this; }
         public Lumen(params string[] args)
         {
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LumenWorks.exe"), line = string.Join(" ", args);
@@ -30,7 +33,7 @@ public class UpdatesTests
             Url = process.StandardOutput.ReadLine();
             Environment.SetEnvironmentVariable("FORGE_LUMENWORKS_API", Url);
         }
-        public void Dispose() { Environment.SetEnvironmentVariable("FORGE_LUMENWORKS_API", previous); process.StandardInput.Close(); process.WaitForExit(10000); }
+        public void Dispose() { Environment.SetEnvironmentVariable("FORGE_LUMENWORKS_API", previous); Environment.SetEnvironmentVariable("FORGE_LUMENWORKS_DOWNLOADS", null); process.StandardInput.Close(); process.WaitForExit(10000); }
     }
 
     static Dictionary<string, object> Read(string file) { return json.Deserialize<Dictionary<string, object>>(File.ReadAllText(file)); }
@@ -53,7 +56,7 @@ public class UpdatesTests
         var data = Run.Folder();
         // Checked six minutes ago, so no daily check writes the label while the button's check is read.
         Checked(data, 0.1);
-        using (new Lumen(release.Split(' ')))
+        using (new Lumen(release.Split(' ')).Downloads())
         using (var b = new Browser(data))
         {
             b.WaitFor(() => !b.Get<bool>("updateBusy"));
@@ -61,6 +64,55 @@ public class UpdatesTests
             b.On(() => ((Button)Find(b.Get<Form>("settingsWindow"), "Check for updates")).PerformClick());
             b.WaitFor(() => Label(b) == message);
             Assert.Equal(download, b.On(() => b.Get<Button>("updateButton").Enabled));
+        }
+    }
+
+    [Theory]
+    [InlineData("", "Update 1.2.0 verified. Choose Install update and restart when ready.")]
+    [InlineData("--sha256 " + "0123456789abcdef0123456789abcdef0123456789abcdef0123456789abcdef", "Update failed: Update was not installed. Update integrity check failed.")]
+    public void DownloadUpdateInSettingsKeepsOnlyAVerifiedInstaller(string hash, string message)
+    {
+        var data = Run.Folder();
+        Checked(data, 0.1);
+        using (var lumen = new Lumen(("--release 1.2.0 " + hash).Trim().Split(' ')).Downloads())
+        using (var b = new Browser(data))
+        {
+            b.Call("ShowBrowserSettings");
+            b.On(() => ((Button)Find(b.Get<Form>("settingsWindow"), "Check for updates")).PerformClick());
+            b.WaitFor(() => Label(b) == "Version 1.2.0 is available. Your profile and API keys are preserved.");
+            b.Answering("Yes", () => b.On(() => b.Get<Button>("updateButton").PerformClick()));
+            b.WaitFor(() => Label(b) == message, 40);
+            var installer = Path.Combine(data, "updates", "Forge-SI-Web-Browser-Setup-1.2.0.exe");
+            if (hash != "") { Assert.Empty(Directory.GetFiles(Path.Combine(data, "updates"))); return; }
+            var release = json.Deserialize<Dictionary<string, object>>(new WebClient().DownloadString(lumen.Url + "/releases/stable.json"));
+            using (var sha = System.Security.Cryptography.SHA256.Create())
+                Assert.Equal(release["sha256"], string.Concat(sha.ComputeHash(File.ReadAllBytes(installer)).Select(x => x.ToString("x2"))));
+            Assert.Equal("Install update and restart", b.On(() => b.Get<Button>("updateButton").Text));
+        }
+    }
+
+    [Fact]
+    public void ForgeMissionsRefreshThenClaimWithTheIssuedKey()
+    {
+        using (new Lumen())
+        {
+            var data = Run.Folder();
+            File.WriteAllText(Path.Combine(data, "browser-settings.json"), "{\"homePage\":\"https://forge.local/start.html\"}");
+            using (var b = new Browser(data))
+            {
+                var page = b.Current.CoreWebView2;
+                Action<string> mission = operation => b.On(() => page.PostMessageFromPage(json.Serialize(new { kind = "forge-start", action = "forge-mission", operation })));
+                string refresh = Path.Combine(data, "refresh-missions.json"), claim = Path.Combine(data, "claim-leaderboard-reward.json");
+                // A claim before any refresh is refused by the browser ("Refresh Forge Missions first.").
+                b.Answering("OK", () => mission("claim-leaderboard-reward"));
+                Assert.False(File.Exists(claim));
+                mission("refresh-missions");
+                b.WaitFor(() => File.Exists(refresh));
+                Assert.Equal(32, ((string)Read(refresh)["taskKey"]).Length);
+                mission("claim-leaderboard-reward");
+                b.WaitFor(() => File.Exists(claim));
+                Assert.True((bool)Read(claim)["claimed"]);
+            }
         }
     }
 
