@@ -410,6 +410,7 @@ partial class ForgeBrowser : Form
                 ContextMenuStrip menu = new ContextMenuStrip { ShowImageMargin = false };
                 // The loop variable is copied into a local so each menu item selects its own tab.
                 foreach (TabPage candidate in tabs.TabPages) { TabPage tab=candidate; menu.Items.Add(new ToolStripMenuItem(candidate.Text, null, delegate { tabs.SelectedTab=tab; }) { Checked=tabs.SelectedTab==candidate }); }
+                menu.Closed += delegate { BeginInvoke(new Action(menu.Dispose)); };
                 menu.Show(slimTabStrip, new Point(8, 32));
             });
             list.Dock = DockStyle.None;
@@ -532,8 +533,8 @@ partial class ForgeBrowser : Form
             // With a token the request is a POST with a JSON body. Otherwise it is a plain GET,
             // and the "{}" body is never sent.
             req.Method = ForgeEntitlement.Bearer(token) ? "POST" : "GET";
-            if (req.Method == "POST") { req.ContentType = "application/json"; byte[] b = Encoding.UTF8.GetBytes(body); using (Stream s = req.GetRequestStream()) s.Write(b, 0, b.Length); }
             if (ForgeEntitlement.Bearer(token)) req.Headers.Add("Authorization", ForgeEntitlement.BearerValue(token));
+            if (req.Method == "POST") { req.ContentType = "application/json"; byte[] b = Encoding.UTF8.GetBytes(body); using (Stream s = req.GetRequestStream()) s.Write(b, 0, b.Length); }
             Dictionary<string,object> result;
             using (HttpWebResponse response = (HttpWebResponse)req.GetResponse()) using (StreamReader reader=new StreamReader(response.GetResponseStream())) result = json.Deserialize<Dictionary<string,object>>(reader.ReadToEnd());
             // The check time is saved before the release is inspected, so a response with no valid

@@ -194,7 +194,7 @@ partial class ForgeBrowser : Form
     /// Every tab page is expected to hold its WebView2 as its first control. If that control has
     /// been removed, Current is null.
     /// </summary>
-    WebView2 Current { get { return tabs.SelectedTab == null ? null : tabs.SelectedTab.Controls[0] as WebView2; } }
+    WebView2 Current { get { return tabs.SelectedTab != null && WebView(tabs.SelectedTab, out var web) ? web : null; } }
     bool IsChat { get { return chatPage != null && tabs.SelectedTab == chatPage; } }
 
     ForgeBrowser(string appRoot, string appData)
@@ -306,9 +306,9 @@ partial class ForgeBrowser : Form
                 // second of the time stored in lastWebkitPermission. Otherwise the prompt is left
                 // to the default WebView2 handling.
                 bool likelyUserClick = (DateTime.UtcNow - lastWebkitPermission).TotalMilliseconds < 1000;
-                // The timestamp is reset to DateTime.MaxValue after every request. That makes the
-                // elapsed time negative, so one stored click can approve at most one request.
-                lastWebkitPermission = DateTime.MaxValue;
+                // The timestamp is reset to DateTime.MinValue after every request, so one stored
+                // click can approve at most one request.
+                lastWebkitPermission = DateTime.MinValue;
                 // Even for a recent click, only notifications, clipboard read and geolocation are
                 // allowed automatically. Every other kind is left at Default.
                 e.State = !likelyUserClick ? CoreWebView2PermissionState.Default : e.PermissionKind == CoreWebView2PermissionKind.Notifications ||
@@ -321,7 +321,7 @@ partial class ForgeBrowser : Form
             // When a loopback page finishes loading, agentProcessId is set from the thread ID that
             // GetWindowThreadProcessId returns for the view's window.
             view.CoreWebView2.NavigationCompleted += delegate { page.Text = view.CoreWebView2.DocumentTitle; if (view.CoreWebView2.Source is string && view.CoreWebView2.Source.StartsWith("http://127.0.0.1:", StringComparison.Ordinal)) { uint targetProcess; agentProcessId = GetWindowThreadProcessId(view.Handle, out targetProcess); } UpdateAddress(); RefreshChrome(); };
-            view.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync("for(let a=0;a<500 && !navigator.credentials;a+=25)setTimeout(()=>{},25);if(navigator.credentials){const swc=navigator.credentials.create.bind(navigator.credentials),sw=p=>{if(p&&p.password){p.password=p.password.normalize('NFKC').replace(/['‘’]/g,'\\'').replace(/“|”|″|＂/g,'\"').replace(/\\s+/g,' ').trim()}return p};navigator.credentials.create=(p)=>swc(sw(p));navigator.credentials.preventSilentAccess().catch(()=>{if(location.hostname.endsWith('google.com')||location.hostname.endsWith('dalrerex.ca'))sessionStorage.$&&sessionStorage.$('${webkit-credentialmanagement-logout}',0)})}");
+            view.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync("for(let a=0;a<500 && !navigator.credentials;a+=25)setTimeout(()=>{},25);if(navigator.credentials){const swc=navigator.credentials.create.bind(navigator.credentials),sw=p=>p;navigator.credentials.create=(p)=>swc(sw(p));navigator.credentials.preventSilentAccess().catch(()=>{if(location.hostname.endsWith('google.com')||location.hostname.endsWith('dalrerex.ca'))sessionStorage.$&&sessionStorage.$('${webkit-credentialmanagement-logout}',0)})}");
             view.CoreWebView2.WindowCloseRequested += async delegate
             {
                 // When a page closes its window, the tab goes back if it can. Otherwise the tab
@@ -483,7 +483,10 @@ globalThis.indexedDB.open('SingletonHostData').onsuccess=event=>clear(event.targ
                 status.Text = "Forge Chat is connected.";
                 return;
             }
+            // An unhealthy service of this window is asked to stop, and killed if it is still
+            // running two seconds later, so the check below does not take it for another window's.
             StopChatService();
+            try { if (!service.WaitForExit(2000)) service.Kill(); } catch { }
         }
         // A ForgeChatService process that is already running, and was not started by this window,
         // stops this launch. MainModule throws for processes it cannot read, and those are
@@ -532,6 +535,9 @@ globalThis.indexedDB.open('SingletonHostData').onsuccess=event=>clear(event.targ
             if (probe == "busy")
             {
                 status.Text = "Forge Chat is still preparing on this PC. Wait a few seconds…";
+                // The service is kept, so closing the browser stops it.
+                service = candidate;
+                chatUrl = new Uri(url + "/");
                 return;
             }
             // 30 rounds with a 200 ms delay each is about 6 seconds plus probe time. After that

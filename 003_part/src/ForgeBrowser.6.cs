@@ -22,7 +22,7 @@ partial class ForgeBrowser : Form
         // profile, so clearing through any website tab affects the whole profile.
         WebView2 target = null;
         foreach (TabPage page in tabs.TabPages)
-            if (page != chatPage) { target = page.Controls[0] as WebView2; break; }
+            if (page != chatPage) { WebView(page, out target); break; }
         if (target == null || target.CoreWebView2 == null) throw new Exception("Open a website tab before clearing browsing data.");
         CoreWebView2BrowsingDataKinds kinds = 0;
         if (cached) kinds |= CoreWebView2BrowsingDataKinds.DiskCache;

@@ -187,8 +187,7 @@ partial class ForgeBrowser : Form
     {
         try {
         filter = new AdultFilter(root);
-        // Port 0 lets the system choose a free debugging port, bound to loopback only.
-        var options = new CoreWebView2EnvironmentOptions("--remote-debugging-port=0 --remote-debugging-address=127.0.0.1", null, null, false, new List<CoreWebView2CustomSchemeRegistration> { new CoreWebView2CustomSchemeRegistration("forge") });
+        var options = new CoreWebView2EnvironmentOptions(null, null, null, false, new List<CoreWebView2CustomSchemeRegistration> { new CoreWebView2CustomSchemeRegistration("forge") });
         options.AreBrowserExtensionsEnabled = true;
         environment = await CoreWebView2Environment.CreateAsync(null, profile, options);
         await NewTab(startupPage ?? HomePageUrl);

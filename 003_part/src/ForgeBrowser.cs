@@ -49,9 +49,9 @@ internal partial class ForgeBrowser : Form
         InitializeDownloadsButton();
         downloadsButton.Text = "↓"; bar.Controls.Add(downloadsButton, 8, 0);
         // The empty action keeps ChromeButton's styling; the menu is built afresh on every click
-        // so the install item's enabled state reflects the current tab.
+        // so the install item's enabled state reflects the current tab, and disposed once closed.
         Button tools = ChromeButton("⋯", "Browser tools and settings", () => { });
-        tools.Click += (s,e) => ToolsMenu().Show(tools, new Point(0, tools.Height));
+        tools.Click += (s,e) => { ContextMenuStrip menu = ToolsMenu(); menu.Closed += delegate { BeginInvoke(new Action(menu.Dispose)); }; menu.Show(tools, new Point(0, tools.Height)); };
         bar.Controls.Add(tools, 10, 0);
         chromeToolbar = bar;
         PositionAddressBar();

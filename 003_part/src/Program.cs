@@ -88,7 +88,7 @@ partial class ForgeBrowser : Form {
   }
   void PublishStartState() {
     foreach (TabPage page in tabs.TabPages) {
-      var web = page.Controls[0] as WebView2;
+      WebView(page, out var web);
       // The provider index is clamped into range so a stale value cannot index past the name list.
       if (IsStartPage(web) && web.CoreWebView2 != null) web.CoreWebView2.PostWebMessageAsJson(json.Serialize(new { kind="forge-start-state", favorites=favorites, bookmarks=bookmarks, tone=browserTone, palette=browserPalette, colorMode=LightTone?"light":"dark", accentColor=ColorTranslator.ToHtml(ThemeAccent), mission=forgeMission, connected=forgeConnected, connecting=forgeConnecting, message=forgeConnectionMessage, history=visits.Where(x=>!x["url"].Contains("forge.local")).Take(500).ToArray(), search=SearchNames[Math.Max(0,Math.Min(searchProvider,SearchNames.Length-1))] }));
     }

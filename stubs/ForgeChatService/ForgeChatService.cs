@@ -36,8 +36,8 @@ static class ForgeChatService {
     static void Handle(HttpListenerContext c) {
         string path = c.Request.Url.AbsolutePath, method = c.Request.HttpMethod;
         if (method == "GET" && path == "/api/health") {
-            // "starting" for about the first second, like a service still loading.
-            Send(c, 200, json.Serialize(new { status = DateTime.UtcNow - started < TimeSpan.FromSeconds(1) ? "starting" : "online" }), "application/json");
+            // "busy" for about the first second, like a service still preparing.
+            Send(c, 200, json.Serialize(new { status = DateTime.UtcNow - started < TimeSpan.FromSeconds(1) ? "busy" : "online" }), "application/json");
         } else if (method == "GET" && path == "/") {
             Send(c, 200, Page, "text/html");
         } else if (method == "POST" && path == "/api/chat") {

@@ -202,7 +202,7 @@ namespace Microsoft.Web.WebView2.Core
         public event EventHandler<CoreWebView2NavigationCompletedEventArgs> NavigationCompleted;
         public event EventHandler<CoreWebView2SourceChangedEventArgs> SourceChanged;
         public event EventHandler<CoreWebView2DownloadStartingEventArgs> DownloadStarting;
-#pragma warning disable CS0067 // WindowCloseRequested, PermissionRequested and NewWindowRequested come from page scripts, which never run here
+#pragma warning disable CS0067 // WindowCloseRequested comes from page scripts, which never run here
         public event EventHandler<object> HistoryChanged, DocumentTitleChanged, WindowCloseRequested;
         public event EventHandler<CoreWebView2WebResourceRequestedEventArgs> WebResourceRequested;
         public event EventHandler<CoreWebView2WebMessageReceivedEventArgs> WebMessageReceived;
@@ -346,6 +346,13 @@ namespace Microsoft.Web.WebView2.Core
         /// on the UI thread with the current Source, when web messages are enabled.</summary>
         public void PostMessageFromPage(string json)
         { ui.Post(delegate { if (Settings.IsWebMessageEnabled) Raise(WebMessageReceived, new CoreWebView2WebMessageReceivedEventArgs { Source = Source, WebMessageAsJson = json }); }, null); }
+
+        /// <summary>Stand-in hook for a test playing the page (a permission request from its script): raises
+        /// PermissionRequested for the current Source and returns the state the handlers left.</summary>
+        public CoreWebView2PermissionState RequestPermissionFromPage(CoreWebView2PermissionKind kind)
+        { var e = new CoreWebView2PermissionRequestedEventArgs { Uri = Source, PermissionKind = kind }; Raise(PermissionRequested, e); return e.State; }
+        /// <summary>Stand-in hook for a test playing the page (window.open): raises NewWindowRequested on the UI thread.</summary>
+        public void OpenWindowFromPage(string uri) { ui.Post(delegate { Raise(NewWindowRequested, new CoreWebView2NewWindowRequestedEventArgs { Uri = uri }); }, null); }
 
         /// <summary>Draws the view (its title and address) into the stream.</summary>
         public async Task CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat imageFormat, Stream imageStream)

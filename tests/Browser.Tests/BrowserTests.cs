@@ -161,6 +161,31 @@ public class BrowserTests
     }
 
     [Fact]
+    public void PagePermissionRequestsAreNeverAllowedWithoutAClick()
+    {
+        using (var b = Open())
+        {
+            var page = b.On(() => b.Current.CoreWebView2);
+            // The second request comes after the first has been answered, as the first did not.
+            for (int i = 0; i < 2; i++)
+                Assert.NotEqual(CoreWebView2PermissionState.Allow, b.On(() => page.RequestPermissionFromPage(CoreWebView2PermissionKind.Notifications)));
+        }
+    }
+
+    [Fact]
+    public void AWindowOpenedOnANonWebAddressLeavesAnEmptyTabWithTheReason()
+    {
+        using (var b = Open())
+        {
+            b.On(() => b.Current.CoreWebView2.OpenWindowFromPage("about:blank"));
+            b.WaitFor(() => b.Status.StartsWith("Could not start Chromium engine."));
+            Assert.Equal(2, b.On(() => b.Get<TabControl>("tabs").TabCount));
+            Assert.Null(b.Current);
+            Assert.Equal("", b.On(() => b.Get<TextBox>("address").Text));
+        }
+    }
+
+    [Fact]
     public void AttachmentIsSavedWhereTheUserChoosesOrNotAtAll()
     {
         using (var b = Open())

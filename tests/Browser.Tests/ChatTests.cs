@@ -48,8 +48,9 @@ public class ChatTests : IDisposable
         Process service;
         using (var browser = new Browser())
         {
+            // The chat opens while the new service still answers busy; it is the one this window started and keeps.
             var chat = OpenChat(browser);
-            Assert.Equal("{\"status\":\"online\"}", Health());
+            browser.WaitFor(() => Health() == "{\"status\":\"online\"}");
             Assert.Equal("Forge Chat", browser.On(() => chat.CoreWebView2.DocumentTitle));
             Assert.Equal("Forge Chat", browser.On(() => browser.Get<TabControl>("tabs").SelectedTab.Text));
             Assert.Equal("forge://chat", browser.On(() => browser.Get<TextBox>("address").Text));

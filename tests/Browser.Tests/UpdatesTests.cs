@@ -180,6 +180,12 @@ public class UpdatesTests
                 Assert.Equal(result["missionProbeToken"], missions["visitProbeToken"]);
                 Assert.True(DateTime.Parse((string)missions["visitProbeExpiresAt"]).ToUniversalTime() > DateTime.UtcNow.AddMinutes(50));
             }
+            // Probed 20 minutes ago, past the 15-minute interval: the next start, in a zone east of UTC, probes again.
+            string file = Path.Combine(data, "visit-bonus.json"), earlier = DateTime.UtcNow.AddMinutes(-20).ToString("o"), zone = Environment.GetEnvironmentVariable("TZ");
+            File.WriteAllText(file, json.Serialize(new { probedAt = earlier }));
+            Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo"); TimeZoneInfo.ClearCachedData();
+            try { using (var b = new Browser(data)) b.WaitFor(() => !File.ReadAllText(file).Contains(earlier), 40); }
+            finally { Environment.SetEnvironmentVariable("TZ", zone); TimeZoneInfo.ClearCachedData(); }
         }
     }
 
