@@ -166,7 +166,7 @@ public class BrowserTests
         using (var b = Open())
         {
             var page = b.On(() => b.Current.CoreWebView2);
-            // The second request comes after the first has been answered, as the first did not.
+            // A second request, after the first was answered, is no more allowed than the first.
             for (int i = 0; i < 2; i++)
                 Assert.NotEqual(CoreWebView2PermissionState.Allow, b.On(() => page.RequestPermissionFromPage(CoreWebView2PermissionKind.Notifications)));
         }
