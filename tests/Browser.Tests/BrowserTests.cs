@@ -195,7 +195,8 @@ public class BrowserTests
             b.WaitFor(() => b.Status == "Download cancelled.");
             Assert.False(File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads", name)));
             b.Answering("Save", () => Type(b, Site + name), dialog => dialog.Controls.OfType<ComboBox>().First(c => c.Text == name).Text = target);
-            Assert.Equal("Download started · Ctrl+J for progress", b.Status);
+            // The status is set once the dialog has closed, after the click returns.
+            b.WaitFor(() => b.Status == "Download started · Ctrl+J for progress");
             // The downloads button counts the download until its last byte is written.
             b.WaitFor(() => b.Get<Button>("downloadsButton").Text == "↓ Downloads");
             Assert.Equal(Attachment, File.ReadAllBytes(target));
