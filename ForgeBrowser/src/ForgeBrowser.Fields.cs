@@ -110,8 +110,8 @@ partial class ForgeBrowser : Form
     }
     async Task<string> DownloadUpdateAsync(Dictionary<string, object> release, Action<int> progress, bool resume)
     {
-        // The 7.cs download always starts a fresh verified copy, so nothing is resumed; it reports its
-        // own failure in the update label and leaves pendingUpdate unset.
+        // DownloadVerifiedUpdate always starts a fresh verified copy, so nothing is resumed; it reports
+        // its own failure in the update label and leaves pendingUpdate unset.
         availableRelease = release; progress(0);
         await DownloadVerifiedUpdate();
         if (pendingUpdate == null) throw new Exception(updateLabel.Text);
