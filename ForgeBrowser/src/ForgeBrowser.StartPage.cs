@@ -8,7 +8,7 @@ using System.Net;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
-using JsonResponse = System.Web.Script.Serialization.JavaScriptSerializer;
+using System.Web.Script.Serialization;
 
 partial class ForgeBrowser : Form {
   void ShowLegacyLibrary(bool saved) {
@@ -263,7 +263,7 @@ partial class ForgeBrowser : Form {
       // Reads the error body only when it is under 16384 characters and, if it is a JSON object
       // with an "error" key, surfaces that text as an InvalidOperationException; any other failure
       // while reading or parsing falls through to the generic message.
-      try { using (var response = problem.Response) { if (response != null) using (var read = new StreamReader(response.GetResponseStream())) { string raw = read.ReadToEnd(); if (raw.Length < 16384) { var body = new JsonResponse().Deserialize<Dictionary<string, object>>(raw); if (body.ContainsKey("error")) throw new InvalidOperationException(Convert.ToString(body["error"])); } } } }
+      try { using (var response = problem.Response) { if (response != null) using (var read = new StreamReader(response.GetResponseStream())) { string raw = read.ReadToEnd(); if (raw.Length < 16384) { var body = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(raw); if (body.ContainsKey("error")) throw new InvalidOperationException(Convert.ToString(body["error"])); } } } }
       catch (InvalidOperationException) { throw; } catch {}
       throw new Exception("Forge Desktop is not responding. Open it and reconnect.");
     }
