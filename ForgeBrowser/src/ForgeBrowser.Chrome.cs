@@ -13,7 +13,7 @@ internal partial class ForgeBrowser : Form
     private void InitChrome()
     {
         ReadBrowserSettings();
-        KeyPreview = true; status.BackColor = pale; status.ForeColor = Color.FromArgb(90,114,132);
+        KeyPreview = true; status.BackColor = ThemeField; status.ForeColor = Color.FromArgb(90,114,132);
         status.Font = new Font("Segoe UI", 8.5f);
         tabs.Font = new Font("Segoe UI", 9f);
         LoadLibrary("bookmarks", bookmarks);
@@ -34,7 +34,7 @@ internal partial class ForgeBrowser : Form
         bar.Controls.Add(ChromeButton("⌂", "Home · Your chosen homepage", () => Navigate(HomePageUrl)), 3, 0);
         address.AccessibleName = "Address and search"; address.AccessibleDescription = "Search using your chosen engine, or enter a website address";
         address.Font = new Font("Segoe UI", 10f);
-        address.BackColor = ThemeField; address.ForeColor = ink;
+        address.BackColor = ThemeField; address.ForeColor = ThemeText;
         address.BorderStyle = BorderStyle.None; address.Margin = new Padding(8,7,10,0);
         bar.Controls.Add(address, 4, 0);
         address.KeyDown += (s,e)=>{ if(e.KeyCode==Keys.Return){ e.SuppressKeyPress=true; GoFromAddressBar(); } };
@@ -59,12 +59,12 @@ internal partial class ForgeBrowser : Form
 
         tabs.DrawItem += (s, e) => {
             Rectangle r = e.Bounds; bool selected = e.Index == tabs.SelectedIndex;
-            using (SolidBrush b = new SolidBrush(selected ? Color.White : pale)) e.Graphics.FillRectangle(b, r);
-            if (selected) using (Pen p = new Pen(blue, 3)) e.Graphics.DrawLine(p, r.Left+5, r.Bottom-2, r.Right-5, r.Bottom-2);
+            using (SolidBrush b = new SolidBrush(selected ? Color.White : ThemeField)) e.Graphics.FillRectangle(b, r);
+            if (selected) using (Pen p = new Pen(ThemeAccent, 3)) e.Graphics.DrawLine(p, r.Left+5, r.Bottom-2, r.Right-5, r.Bottom-2);
             TextRenderer.DrawText(e.Graphics, tabs.TabPages[e.Index].Text, tabs.Font,
-                new Rectangle(r.Left+12,r.Top+7,r.Width-42,r.Height-10), ink,
+                new Rectangle(r.Left+12,r.Top+7,r.Width-42,r.Height-10), ThemeText,
                 TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine);
-            TextRenderer.DrawText(e.Graphics,"×",tabs.Font,new Rectangle(r.Right-25,r.Top+6,20,24),ink,TextFormatFlags.HorizontalCenter);
+            TextRenderer.DrawText(e.Graphics,"×",tabs.Font,new Rectangle(r.Right-25,r.Top+6,20,24),ThemeText,TextFormatFlags.HorizontalCenter);
         };
         // One tab menu serves the native tab headers and the caption-strip tabs (InitializeSlimChrome);
         // it acts on the selected tab.
@@ -91,8 +91,8 @@ internal partial class ForgeBrowser : Form
     }
     private Button ChromeButton(string text, string tip, Action action)
     {
-        Button b = new Button { AccessibleName = tip, Text = text, Dock = DockStyle.Fill, Margin = new Padding(2), FlatStyle = FlatStyle.Flat, BackColor = ThemePanel, ForeColor = ink, Font = new Font("Segoe UI", 9f) };
-        b.FlatAppearance.BorderSize = 0; b.FlatAppearance.MouseOverBackColor = pale;
+        Button b = new Button { AccessibleName = tip, Text = text, Dock = DockStyle.Fill, Margin = new Padding(2), FlatStyle = FlatStyle.Flat, BackColor = ThemePanel, ForeColor = ThemeText, Font = new Font("Segoe UI", 9f) };
+        b.FlatAppearance.BorderSize = 0; b.FlatAppearance.MouseOverBackColor = ThemeField;
         new ToolTip().SetToolTip(b, tip);
         // Any exception from a toolbar action is shown in the status bar instead of escaping the
         // click handler.

@@ -130,7 +130,7 @@ partial class ForgeBrowser : Form
             Text = text,
             AutoSize = true,
             MaximumSize = new Size(650, 0),
-            ForeColor = ink,
+            ForeColor = ThemeText,
             Font = new Font("Segoe UI", size, bold ? FontStyle.Bold : FontStyle.Regular),
             Margin = new Padding(0, 0, 0, 12)
         };
@@ -144,7 +144,7 @@ partial class ForgeBrowser : Form
             MinimumSize = new Size(150, 36),
             FlatStyle = FlatStyle.Flat,
             BackColor = Color.White,
-            ForeColor = ink,
+            ForeColor = ThemeText,
             Margin = new Padding(0, 0, 10, 10)
         };
         b.FlatAppearance.BorderColor = Color.FromArgb(207, 221, 232);
@@ -191,7 +191,7 @@ partial class ForgeBrowser : Form
             Font = new Font("Segoe UI", 10)
         };
         Panel header = new Panel { Dock = DockStyle.Top, Height = 100, Padding = new Padding(26, 18, 26, 10), BackColor = Color.White };
-        header.Controls.Add(new Label { Text = "Settings", Dock = DockStyle.Top, Height = 38, Font = new Font("Segoe UI", 22, FontStyle.Bold), ForeColor = ink });
+        header.Controls.Add(new Label { Text = "Settings", Dock = DockStyle.Top, Height = 38, Font = new Font("Segoe UI", 22, FontStyle.Bold), ForeColor = ThemeText });
         header.Controls.Add(new Label { Text = "Your browser. Your connections. Your privacy.", Dock = DockStyle.Bottom, Height = 22, ForeColor = Color.FromArgb(95, 121, 141) });
         TabControl sections = new TabControl { Dock = DockStyle.Fill, Font = new Font("Segoe UI", 10), Padding = new Point(15, 10) };
         FlowLayoutPanel browsing = SettingsPage(sections, "Browsing");
@@ -230,7 +230,7 @@ partial class ForgeBrowser : Form
         privacy.Controls.Add(SettingsText("Choose only what you want to remove from this Forge Browser profile. This does not clear Microsoft Edge, Chrome or your other Forge apps. All time is used for each selected category.", 10));
         CheckBox MakeClearOption(string title, string detail)
         {
-            CheckBox option = new CheckBox { Text = title, AutoSize = true, ForeColor = ink, Margin = new Padding(0, 4, 0, 2) };
+            CheckBox option = new CheckBox { Text = title, AutoSize = true, ForeColor = ThemeText, Margin = new Padding(0, 4, 0, 2) };
             privacy.Controls.Add(option);
             privacy.Controls.Add(SettingsText(detail, 9));
             return option;

@@ -203,7 +203,7 @@ partial class ForgeBrowser : Form
         Directory.CreateDirectory(data);
         Text = "Forge SI Web Browser"; Width = 1440; Height = 960; MinimumSize = new Size(780, 560);
         StartPosition = FormStartPosition.CenterScreen;
-        BackColor = ThemeBack; ForeColor = ThemeText; Font = new Font("Segoe UI", 10.0f);
+        BackColor = ThemeBackground; ForeColor = ThemeText; Font = new Font("Segoe UI", 10.0f);
         try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
         tabs = new ForgePageHost { Dock = DockStyle.Fill, ItemSize = new Size(210, 35), SizeMode = TabSizeMode.Fixed, DrawMode = TabDrawMode.OwnerDrawFixed };
         tabs.SelectedIndexChanged += delegate { UpdateAddress(); RefreshChrome(); };
