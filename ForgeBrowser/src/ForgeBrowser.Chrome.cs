@@ -145,7 +145,7 @@ internal partial class ForgeBrowser : Form
         menu.Items.Add("Extensions", null, (s,e)=>ShowExtensions());
         menu.Items.Add("Home", null, (s, e) => Navigate(HomePageUrl));
         menu.Items.Add("Bookmark this page", null, (s, e) => Bookmark());
-        menu.Items.Add("VelleVan.ca", null, (s, e) => Navigate(VelleVante));
+        menu.Items.Add("VelleVan.ca", null, (s, e) => Navigate(VelleVanUrl));
         menu.Items.Add("DalreRex.ca", null, (s, e) => Navigate("https://dalrerex.ca/"));
         menu.Items.Add("Favorites", null, (s, e) => ShowCollections("favorites"));
         menu.Items.Add("Show / hide favorites bar", null, (s,e)=>ToggleFavoritesBar());

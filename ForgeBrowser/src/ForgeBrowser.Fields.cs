@@ -12,8 +12,7 @@ using Microsoft.Web.WebView2.WinForms;
 
 partial class ForgeBrowser : Form
 {
-    const string DefaultHomePage = "https://dalrerex.ca/", DalreRexUrl = "https://dalrerex.ca/", VelleVante = "https://vellevan.ca/";
-    const string BrowserReleaseVersion = Branding.Version;
+    const string DefaultHomePage = "https://dalrerex.ca/", DalreRexUrl = "https://dalrerex.ca/", VelleVanUrl = "https://vellevan.ca/";
     string ReleaseManifestUrl { get { return Updater.Api() + "/releases/stable.json"; } }
     string root, data, profile, startupPage, slimTabSignature, savedHome, customSearch = "", webAppShortcutRoot;
     readonly JavaScriptSerializer json = new JavaScriptSerializer();

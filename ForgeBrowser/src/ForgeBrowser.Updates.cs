@@ -37,7 +37,7 @@ partial class ForgeBrowser : Form
                 // itself.
                 request.AllowAutoRedirect = false;
                 request.Timeout = 20000;
-                request.UserAgent = "ForgeBrowser/" + BrowserReleaseVersion;
+                request.UserAgent = "ForgeBrowser/" + Branding.Version;
                 using (var response = (HttpWebResponse)request.GetResponse())
                 {
                     if (response.ContentLength > 32000) throw new Exception("Release description is too large.");
@@ -63,10 +63,10 @@ partial class ForgeBrowser : Form
             SaveUpdateSettings();
             // Version compares numerically per component, so 1.10 is newer than 1.9. A malformed
             // version string throws and ends up in the catch below.
-            bool available = new Version(ReleaseString(release, "version")) > new Version(BrowserReleaseVersion);
+            bool available = new Version(ReleaseString(release, "version")) > new Version(Branding.Version);
             if (!available)
             {
-                SetUpdateMessage("You have the current stable version · " + BrowserReleaseVersion);
+                SetUpdateMessage("You have the current stable version · " + Branding.Version);
                 return;
             }
             availableRelease = release;
