@@ -23,15 +23,15 @@ partial class ForgeBrowser : Form
     {
         try
         {
-            string id = C.S(b, "taskId");
+            string id = JsonFields.Text(b, "taskId");
             // The result is sent back to the chat page under the same taskId, with "true" on
             // success or "false" and the escaped message on failure.
-            Dictionary<string, object> task = await ForgeTaskClient.Submit(data, C.S(b, "title"), C.S(b, "prompt"), C.Arr(b, "seeds"), C.L(b, "days"));
-            C.Send(ChatWeb.CallScript(id, "true", task));
+            Dictionary<string, object> task = await ForgeTaskClient.Submit(data, JsonFields.Text(b, "title"), JsonFields.Text(b, "prompt"), JsonFields.Texts(b, "seeds"), JsonFields.Long(b, "days"));
+            JsonFields.Send(ChatWeb.CallScript(id, "true", task));
         }
         catch (Exception ex)
         {
-            C.Send(ChatWeb.CallScript(C.S(b, "taskId"), "false", "\"" + ChatWeb.Esc(ex.Message) + "\""));
+            JsonFields.Send(ChatWeb.CallScript(JsonFields.Text(b, "taskId"), "false", "\"" + ChatWeb.Esc(ex.Message) + "\""));
         }
     }
     private async void ForgeMissionAction(string operation)
@@ -72,9 +72,9 @@ partial class ForgeBrowser : Form
         string path=Path.Combine(data,"visit-bonus.json"); DateTime last=DateTime.MinValue;
         // A missing or unreadable visit-bonus.json leaves last at MinValue, so the first probe
         // always runs.
-        try{Dictionary<string,object> old=json.Deserialize<Dictionary<string,object>>(File.ReadAllText(path)); DateTime.TryParse(C.S(old,"probedAt"),null,System.Globalization.DateTimeStyles.RoundtripKind,out last);}catch{}
-        // The settings are serialized and parsed again so C.N reads them from a plain dictionary.
-        int interval=C.N(json.Deserialize<Dictionary<string,object>>(json.Serialize(ForgeMissions.Settings(data))),"visitProbeMinutes");if(interval<1)interval=15;
+        try{Dictionary<string,object> old=json.Deserialize<Dictionary<string,object>>(File.ReadAllText(path)); DateTime.TryParse(JsonFields.Text(old,"probedAt"),null,System.Globalization.DateTimeStyles.RoundtripKind,out last);}catch{}
+        // The settings are serialized and parsed again so JsonFields.Int reads them from a plain dictionary.
+        int interval=JsonFields.Int(json.Deserialize<Dictionary<string,object>>(json.Serialize(ForgeMissions.Settings(data))),"visitProbeMinutes");if(interval<1)interval=15;
         if(!force&&(DateTime.UtcNow-last).TotalMinutes<interval)return;
         try{
             // With a bearer token the body also carries the token and the machine name. Otherwise
@@ -85,7 +85,7 @@ partial class ForgeBrowser : Form
             using(HttpWebResponse response=(HttpWebResponse)request.GetResponse())using(StreamReader reader=new StreamReader(response.GetResponseStream())){
                 // A previously cached probe token is reused only if ForgeEntitlement.IsCurrent
                 // accepts the earlier file.
-                Dictionary<string,object> result=json.Deserialize<Dictionary<string,object>>(reader.ReadToEnd());Dictionary<string,object> settings=ForgeMissions.Settings(data);string probeToken=C.S(result,"missionProbeToken");DateTime expires=DateTime.TryParse(C.S(result,"missionProbeExpiresAt"),null,System.Globalization.DateTimeStyles.RoundtripKind,out DateTime tokenExpires)?tokenExpires:DateTime.MinValue;string cachedToken="";DateTime tokenStored=DateTime.MinValue;try{Dictionary<string,object> previous=json.Deserialize<Dictionary<string,object>>(File.ReadAllText(path));if(ForgeEntitlement.IsCurrent(previous)){cachedToken=C.S(previous,"missionProbeToken");DateTime.TryParse(C.S(previous,"missionProbeTokenStoredAt"),null,System.Globalization.DateTimeStyles.RoundtripKind,out tokenStored);}}catch{}
+                Dictionary<string,object> result=json.Deserialize<Dictionary<string,object>>(reader.ReadToEnd());Dictionary<string,object> settings=ForgeMissions.Settings(data);string probeToken=JsonFields.Text(result,"missionProbeToken");DateTime expires=DateTime.TryParse(JsonFields.Text(result,"missionProbeExpiresAt"),null,System.Globalization.DateTimeStyles.RoundtripKind,out DateTime tokenExpires)?tokenExpires:DateTime.MinValue;string cachedToken="";DateTime tokenStored=DateTime.MinValue;try{Dictionary<string,object> previous=json.Deserialize<Dictionary<string,object>>(File.ReadAllText(path));if(ForgeEntitlement.IsCurrent(previous)){cachedToken=JsonFields.Text(previous,"missionProbeToken");DateTime.TryParse(JsonFields.Text(previous,"missionProbeTokenStoredAt"),null,System.Globalization.DateTimeStyles.RoundtripKind,out tokenStored);}}catch{}
                 // A fresh token must still have more than a minute of life. Otherwise a cached
                 // token up to 14 days old is kept with a MinValue expiry. If neither applies, the
                 // settings are left as they were.

@@ -95,7 +95,7 @@ partial class ForgeBrowser : Form {
   }
   void ShowLibrary(bool saved) { ShowCollections(saved ? "bookmarks" : "history"); }
   void StartAction(WebView2 web, Dictionary<string, object> b) {
-    C.Sink = script => web.CoreWebView2.ExecuteScriptAsync(script);
+    JsonFields.Sink = script => web.CoreWebView2.ExecuteScriptAsync(script);
     string action = Convert.ToString(b["action"]);
     if (action == "ready") PublishStartState();
     else if (action == "forge-submit") SubmitForgeBrowserTask(b);

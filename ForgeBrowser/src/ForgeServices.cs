@@ -36,13 +36,13 @@ class AdultFilter {
 }
 
 // Readers for JSON dictionaries from JavaScriptSerializer, and the script channel to the start page.
-static class C {
+static class JsonFields {
  // Set by the browser to run a script in the start page that sent the request.
  public static Action<string> Sink;
- public static string S(Dictionary<string, object> d, string k) { object v; return d != null && d.TryGetValue(k, out v) && v != null ? Convert.ToString(v, CultureInfo.InvariantCulture) : ""; }
- public static string[] Arr(Dictionary<string, object> d, string k) { object v; return d != null && d.TryGetValue(k, out v) && v is IEnumerable && !(v is string) ? ((IEnumerable)v).Cast<object>().Select(x => Convert.ToString(x, CultureInfo.InvariantCulture)).ToArray() : new string[0]; }
- public static long L(Dictionary<string, object> d, string k) { long n; return long.TryParse(S(d, k), NumberStyles.Integer, CultureInfo.InvariantCulture, out n) ? n : 0; }
- public static int N(Dictionary<string, object> d, string k) { int n; return int.TryParse(S(d, k), NumberStyles.Integer, CultureInfo.InvariantCulture, out n) ? n : 0; }
+ public static string Text(Dictionary<string, object> d, string k) { object v; return d != null && d.TryGetValue(k, out v) && v != null ? Convert.ToString(v, CultureInfo.InvariantCulture) : ""; }
+ public static string[] Texts(Dictionary<string, object> d, string k) { object v; return d != null && d.TryGetValue(k, out v) && v is IEnumerable && !(v is string) ? ((IEnumerable)v).Cast<object>().Select(x => Convert.ToString(x, CultureInfo.InvariantCulture)).ToArray() : new string[0]; }
+ public static long Long(Dictionary<string, object> d, string k) { long n; return long.TryParse(Text(d, k), NumberStyles.Integer, CultureInfo.InvariantCulture, out n) ? n : 0; }
+ public static int Int(Dictionary<string, object> d, string k) { int n; return int.TryParse(Text(d, k), NumberStyles.Integer, CultureInfo.InvariantCulture, out n) ? n : 0; }
  public static void Send(string script) { Action<string> sink = Sink; if (sink != null) sink(script); }
 }
 
@@ -67,7 +67,7 @@ static class ForgeTaskClient {
    try { using (HttpWebResponse response = (HttpWebResponse)request.GetResponse()) using (StreamReader reader = new StreamReader(response.GetResponseStream())) return json.Deserialize<Dictionary<string, object>>(reader.ReadToEnd()); }
    catch (WebException ex) when (ex.Response != null) {
     // A refused task carries {"error":…}; that text becomes the message shown on the page.
-    string error = ""; try { using (StreamReader reader = new StreamReader(ex.Response.GetResponseStream())) error = C.S(json.Deserialize<Dictionary<string, object>>(reader.ReadToEnd()), "error"); } catch {}
+    string error = ""; try { using (StreamReader reader = new StreamReader(ex.Response.GetResponseStream())) error = JsonFields.Text(json.Deserialize<Dictionary<string, object>>(reader.ReadToEnd()), "error"); } catch {}
     throw new InvalidOperationException(error != "" ? error : ex.Message);
    }
   });
@@ -86,7 +86,7 @@ static class ForgeEntitlement {
  public static string BearerValue(string token) { return "Bearer " + token; }
  // A cached visit-bonus.json counts while its probedAt is at most 14 days old.
  public static bool IsCurrent(Dictionary<string, object> cached) {
-  DateTime at; if (!DateTime.TryParse(C.S(cached, "probedAt"), null, DateTimeStyles.RoundtripKind, out at)) return false;
+  DateTime at; if (!DateTime.TryParse(JsonFields.Text(cached, "probedAt"), null, DateTimeStyles.RoundtripKind, out at)) return false;
   TimeSpan age = DateTime.UtcNow - at.ToUniversalTime(); return age >= TimeSpan.Zero && age < TimeSpan.FromDays(14);
  }
 }
@@ -95,12 +95,12 @@ static class ForgeMissions {
  // A missing file has a 1601 write time, so it reads as idle.
  public static string UserPresence(string data) { return DateTime.UtcNow - File.GetLastWriteTimeUtc(System.IO.Path.Combine(data, "last-browser-use.txt")) < TimeSpan.FromMinutes(15) ? "active" : "idle"; }
  // The key the last refresh-missions reply carried.
- public static string TaskKey(string data) { try { return C.S(new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(System.IO.Path.Combine(data, "refresh-missions.json"))), "taskKey"); } catch { return ""; } }
+ public static string TaskKey(string data) { try { return JsonFields.Text(new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(System.IO.Path.Combine(data, "refresh-missions.json"))), "taskKey"); } catch { return ""; } }
  public static Dictionary<string, object> Settings(string data) { try { return new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(Path(data))) ?? new Dictionary<string, object>(); } catch { return new Dictionary<string, object>(); } }
  // Keeps only the three known keys with valid values; the expiry is stored as a round-trip string.
  public static Dictionary<string, object> Normalize(Dictionary<string, object> settings) {
   Dictionary<string, object> clean = new Dictionary<string, object>(); object v; DateTime at;
-  int minutes = C.N(settings, "visitProbeMinutes"); if (minutes >= 1 && minutes <= 1440) clean["visitProbeMinutes"] = minutes;
+  int minutes = JsonFields.Int(settings, "visitProbeMinutes"); if (minutes >= 1 && minutes <= 1440) clean["visitProbeMinutes"] = minutes;
   if (settings.TryGetValue("visitProbeToken", out v) && v is string) clean["visitProbeToken"] = v;
   if (settings.TryGetValue("visitProbeExpiresAt", out v)) {
    if (v is DateTime) clean["visitProbeExpiresAt"] = ((DateTime)v).ToString("o");
