@@ -24,7 +24,7 @@ internal partial class ForgeBrowser : Form {
   if (u.IdnHost == "youtube.com" || u.IdnHost.EndsWith(".youtube.com", StringComparison.OrdinalIgnoreCase)) e.Request.Headers.SetHeader("YouTube-Restrict", "Strict");
  }
  void HandleHistoryChanged(object s, object e) { RefreshChrome(); }
- void HandleNewWindowRequested(object s, CoreWebView2NewWindowRequestedEventArgs e) { e.Handled = true; try { OpenNew(Web(e.Uri)); } catch(Exception ex) { status.Text = ex.Message; } }
+ void HandleNewWindowRequested(object s, CoreWebView2NewWindowRequestedEventArgs e) { e.Handled = true; try { OpenNew(WebAddress(e.Uri)); } catch(Exception ex) { status.Text = ex.Message; } }
  void HandleDownloadStarting(object s, CoreWebView2DownloadStartingEventArgs e) { ChooseDownload(e); }
  void HandleChatNavigationCompleted(object s, CoreWebView2NavigationCompletedEventArgs e) { PublishChatAppearance(); }
  void HandleChatNewWindowRequested(object s, CoreWebView2NewWindowRequestedEventArgs e) {
@@ -101,11 +101,11 @@ internal partial class ForgeBrowser : Form {
       // command.
       selected = tabs.SelectedTab;
      } else if (action == "open") {
-      await NewTab(Web(Convert.ToString(command["url"]))); selected = tabs.SelectedTab;
+      await NewTab(WebAddress(Convert.ToString(command["url"]))); selected = tabs.SelectedTab;
      } else {
       if (selected == null) throw new Exception("This website tab is no longer open. List tabs again.");
       tabs.SelectedTab = selected;
-      if (action == "navigate") { ((WebView2)selected.Controls[0]).CoreWebView2.Navigate(Web(Convert.ToString(command["url"]))); }
+      if (action == "navigate") { ((WebView2)selected.Controls[0]).CoreWebView2.Navigate(WebAddress(Convert.ToString(command["url"]))); }
       else if (action == "preview") {
        using (MemoryStream stream = new MemoryStream()) {
         await ((WebView2)selected.Controls[0]).CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png, stream);

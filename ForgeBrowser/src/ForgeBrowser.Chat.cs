@@ -61,7 +61,7 @@ internal partial class ForgeBrowser : Form {
       // Only the most recently opened tab is kept here.
       downloadsWeb = browser;
       browser.CoreWebView2.DownloadStarting += HandleDownloadStarting;
-      browser.CoreWebView2.Navigate(Web(url));
+      browser.CoreWebView2.Navigate(WebAddress(url));
     } catch {
       tabs.TabPages.Remove(page);
       page.Dispose();

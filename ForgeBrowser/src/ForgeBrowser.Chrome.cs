@@ -254,9 +254,9 @@ internal partial class ForgeBrowser : Form
     private void Bookmark()
     {
         if (IsChat || Current == null || Current.Source == null) return;
-        string url = Web(Current.Source.AbsoluteUri);
-        // URLs are compared after passing through Web, so duplicates are detected in the same form
-        // they are stored.
+        string url = WebAddress(Current.Source.AbsoluteUri);
+        // URLs are compared after passing through WebAddress, so duplicates are detected in the same
+        // form they are stored.
         if (bookmarks.Any(x => x["url"] == url)) { status.Text = "This page is already bookmarked · Ctrl+B"; return; }
         bookmarks.Insert(0, new Dictionary<string, string> { { "url", url }, { "title", Current.CoreWebView2.DocumentTitle } });
         SaveLibrary("bookmarks", bookmarks); status.Text = "Bookmark saved · Ctrl+B to open bookmarks"; RefreshFavoritesBar(); PublishStartState();

@@ -64,7 +64,7 @@ partial class ForgeBrowser : Form {
   void AddFavorite(string title, string url) {
     // The URL is normalized before the duplicate check, so equal addresses written differently
     // match.
-    url = Web(url); if (new Uri(url).Host == "forge.local") throw new Exception("Choose a website to add to favorites.");
+    url = WebAddress(url); if (new Uri(url).Host == "forge.local") throw new Exception("Choose a website to add to favorites.");
     // Newest favorites go first, and the list is trimmed to 500 entries, dropping the oldest; an
     // already saved URL is not added again.
     if (!favorites.Any(x => x["url"] == url)) { favorites.Insert(0, new Dictionary<string,string>{ {"title",string.IsNullOrWhiteSpace(title)?new Uri(url).Host:title.Substring(0,Math.Min(title.Length,150))},{"url",url}}); if (favorites.Count>500) favorites.RemoveRange(500, favorites.Count-500); SaveLibrary("favorites", favorites); }
@@ -101,7 +101,7 @@ partial class ForgeBrowser : Form {
     else if (action == "forge-submit") SubmitForgeBrowserTask(b);
     else if (action == "forge-mission") ForgeMissionAction(Convert.ToString(b["operation"]));
     else if (action == "connect-desktop") { if (forgeConnected) DisconnectForgeDesktop(); else ConnectForgeDesktop(); }
-    else if (action == "navigate") web.CoreWebView2.Navigate(Web(Convert.ToString(b["url"])));
+    else if (action == "navigate") web.CoreWebView2.Navigate(WebAddress(Convert.ToString(b["url"])));
     else if (action == "search") web.CoreWebView2.Navigate(AddressBarUrl(Convert.ToString(b["query"])));
     else if (action == "settings") ShowBrowserSettings();
     else if (action == "downloads") ShowDownloads();

@@ -202,7 +202,7 @@ partial class ForgeBrowser : Form
             if (e.Uri == "about:blank" || e.Uri.StartsWith("forge://", StringComparison.OrdinalIgnoreCase)) return;
             try
             {
-                var uri = new Uri(Web(e.Uri));
+                var uri = new Uri(WebAddress(e.Uri));
                 if (filter.Blocks(uri))
                 {
                     e.Cancel = true;

@@ -100,7 +100,7 @@ partial class ForgeBrowser : Form
     void InstallCurrentWebApp()
     {
         if (Current == null || Current.Source == null || IsChat || Current.Source.Host == "forge.local") throw new Exception("Open the website you want to install first.");
-        string url = Web(Current.Source.AbsoluteUri), title = Current.CoreWebView2.DocumentTitle;
+        string url = WebAddress(Current.Source.AbsoluteUri), title = Current.CoreWebView2.DocumentTitle;
         using (var dialog = new Form { Text = "Install website as an app", Size = new Size(530, 315), StartPosition = FormStartPosition.CenterParent, Font = new Font("Segoe UI", 10), MinimizeBox = false, MaximizeBox = false, FormBorderStyle = FormBorderStyle.FixedDialog })
         {
             var note = new Label { Text = "Open this website in its own Forge window from the Windows Start menu.", Left = 22, Top = 20, Width = 470, Height = 48 };
@@ -122,11 +122,11 @@ partial class ForgeBrowser : Form
     }
     void InstallSite(string name, string requestedUrl)
     {
-        string url = Web(requestedUrl);
+        string url = WebAddress(requestedUrl);
         if (name == null || name.Length > 80) throw new Exception("Choose a name of 1–80 characters.");
         var apps = WebApps();
-        // Duplicates are detected by the normalized URL from Web(). Two inputs that normalize to
-        // the same AbsoluteUri therefore count as one app.
+        // Duplicates are detected by the normalized URL from WebAddress(). Two inputs that normalize
+        // to the same AbsoluteUri therefore count as one app.
         if (apps.FirstOrDefault(x => x["url"] == url) != null) throw new Exception("This page is already installed. Open Installed web apps to launch it.");
         if (string.IsNullOrWhiteSpace(name)) throw new Exception("Enter a name.");
         string id = Guid.NewGuid().ToString("N"), link = AppShortcut(id);
@@ -176,9 +176,9 @@ partial class ForgeBrowser : Form
     {
         var app = WebApps().FirstOrDefault(x => x["id"] == id);
         if (app == null) throw new Exception("This web app is no longer installed. Open Forge Browser to manage apps.");
-        // Web() is called only for its check. An invalid stored URL throws here, and Main then
+        // WebAddress() is called only for its check. An invalid stored URL throws here, and Main then
         // shows the error and exits.
-        Web(app["url"]); startupPage = app["url"]; webAppWindow = true; Text = app["name"] + " · Forge"; slimTabStrip.Visible = false;
+        WebAddress(app["url"]); startupPage = app["url"]; webAppWindow = true; Text = app["name"] + " · Forge"; slimTabStrip.Visible = false;
         var title = new Label { Text = app["name"], Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(15, 0, 0, 0), ForeColor = ThemeText, BackColor = ThemePanel, AccessibleName = "Website app: " + app["name"] };
         // Holding the left button on the title label drags the window as if by its caption. 0xA1
         // is WM_NCLBUTTONDOWN with HTCAPTION (2).
@@ -222,7 +222,7 @@ partial class ForgeBrowser : Form
         FormClosed += delegate { StopChatService(); };
     }
     void UpdateAddress() { address.Text = IsChat ? "forge://chat" : Current != null && Current.Source != null ? Current.Source.AbsoluteUri : ""; }
-    static string Web(string raw)
+    static string WebAddress(string raw)
     {
         // Only absolute http and https addresses without user:password parts are accepted. The
         // canonical AbsoluteUri is returned.
@@ -237,7 +237,7 @@ partial class ForgeBrowser : Form
             if (raw.Length == 0) return;
             if (string.Equals(raw, "forge://chat", StringComparison.OrdinalIgnoreCase)) { OpenChat(); return; }
             if (raw.IndexOf("://", StringComparison.Ordinal) < 0) raw = Regex.IsMatch(raw, @"^[^\s/]+\.[^\s/]+(?:/\S*)?$") ? "https://" + raw : AddressBarUrl(raw);
-            string url = Web(raw);
+            string url = WebAddress(raw);
             // From the chat tab, or with no tab open, the address opens in a new tab, so the chat
             // page is never replaced.
             if (IsChat || Current == null) OpenNew(url);
@@ -330,7 +330,7 @@ partial class ForgeBrowser : Form
                 if (view.CoreWebView2.CanGoBack) view.CoreWebView2.GoBack(); else if (tabs.TabCount > 1) CloseTab(); else await view.CoreWebView2.ExecuteScriptAsync("localStorage.removeItem('forge.agent.businessId');localStorage.removeItem('forge.agent.remember');try{indexedDB.deleteDatabase('forge-saved-accounts');}catch(e){}location.replace('about:blank')");
             };
             view.CoreWebView2.NavigationStarting += delegate { RefreshChrome(); };
-            view.Source = url == "forge://chat" || url == "forge://new-tab" || url == "forge://products" || url == "forge://help" || url == "forge://application" ? new Uri(url) : new Uri(Web(url));
+            view.Source = url == "forge://chat" || url == "forge://new-tab" || url == "forge://products" || url == "forge://help" || url == "forge://application" ? new Uri(url) : new Uri(WebAddress(url));
         }
         catch (Exception e) { page.Controls.Remove(view); view.Dispose(); status.Text = "Could not start Chromium engine. Ensure Microsoft Edge WebView2 Runtime is installed. " + e.Message; }
         UpdateAddress();
