@@ -23,13 +23,13 @@ internal class ChatKeyVault
             string op = input["operation"];
             // The same entropy must be passed to Protect and Unprotect, so changing this string
             // makes every saved key unreadable.
-            byte[] scope = Encoding.UTF8.GetBytes("ForgeBrowser.ChatKey.v1");
+            byte[] entropy = Encoding.UTF8.GetBytes("ForgeBrowser.ChatKey.v1");
             if (op == "save")
             {
                 byte[] plain = Encoding.UTF8.GetBytes(input["value"]);
                 try
                 {
-                    byte[] sealedBytes = ProtectedData.Protect(plain, scope, DataProtectionScope.CurrentUser);
+                    byte[] sealedBytes = ProtectedData.Protect(plain, entropy, DataProtectionScope.CurrentUser);
                     Directory.CreateDirectory(Path.GetDirectoryName(file));
                     // Writing to a side file and then swapping it in keeps a failed write from
                     // leaving the key file half written.
@@ -49,9 +49,9 @@ internal class ChatKeyVault
                     Console.WriteLine("{\"value\":\"\"}");
                     return 0;
                 }
-                byte[] encoded = ProtectedData.Unprotect(File.ReadAllBytes(file), scope, DataProtectionScope.CurrentUser);
-                try { Console.WriteLine(ser.Serialize(new { value = Encoding.UTF8.GetString(encoded) })); }
-                finally { Array.Clear(encoded, 0, encoded.Length); }
+                byte[] plain = ProtectedData.Unprotect(File.ReadAllBytes(file), entropy, DataProtectionScope.CurrentUser);
+                try { Console.WriteLine(ser.Serialize(new { value = Encoding.UTF8.GetString(plain) })); }
+                finally { Array.Clear(plain, 0, plain.Length); }
             }
             else if (op == "clear")
             {
