@@ -48,10 +48,9 @@ internal partial class ForgeBrowser : Form {
    if (body != null) {
     request.Method = "POST";
     request.ContentType = "application/json";
-    string payload = new JavaScriptSerializer().Serialize(body);
-    byte[] data = Encoding.UTF8.GetBytes(payload);
-    request.ContentLength = data.Length;
-    using (Stream stream = request.GetRequestStream()) stream.Write(data, 0, data.Length);
+    byte[] bytes = Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(body));
+    request.ContentLength = bytes.Length;
+    using (Stream stream = request.GetRequestStream()) stream.Write(bytes, 0, bytes.Length);
    }
    using (HttpWebResponse response = GetDesktopResponse(request)) {
     if (response.StatusCode != HttpStatusCode.OK) throw new Exception("Forge Desktop did not confirm this connection.");

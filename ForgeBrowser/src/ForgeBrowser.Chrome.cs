@@ -168,7 +168,7 @@ internal partial class ForgeBrowser : Form
         // window.find goes forward from the last match and wraps at the end. The continuation runs
         // on the UI thread so the label and Tag can be touched; on a script failure or no match
         // Tag is cleared, so the next search starts fresh.
-        Action run = () => page.CoreWebView2.ExecuteScriptAsync(@"(function(q,again){const selection=(document.getSelection&&document.getSelection().toString())||'';if(!q&&selection)q=selection;const e=q&&window.find(q,false,false,!!again);return {found:!!e,selection};})(" + json.Serialize(q.Text) + "," + (page.Tag != null ? "true" : "false") + ")").ContinueWith(t => { if (t.Exception != null || !t.Result.Contains("\"found\":true")) { label.Text = "No matches found."; if(!label.Text.Contains("highlighted"))page.Tag=null; } else { label.Text = "Match highlighted."; page.Tag=q.Text; } }, TaskScheduler.FromCurrentSynchronizationContext());
+        Action run = () => page.CoreWebView2.ExecuteScriptAsync(@"(function(q,again){const selection=(document.getSelection&&document.getSelection().toString())||'';if(!q&&selection)q=selection;const e=q&&window.find(q,false,false,!!again);return {found:!!e,selection};})(" + json.Serialize(q.Text) + "," + (page.Tag != null ? "true" : "false") + ")").ContinueWith(t => { if (t.Exception != null || !t.Result.Contains("\"found\":true")) { label.Text = "No matches found."; page.Tag=null; } else { label.Text = "Match highlighted."; page.Tag=q.Text; } }, TaskScheduler.FromCurrentSynchronizationContext());
         next.Click += (s, e) => run();
         q.KeyDown += (s, e) => { if (e.KeyCode == Keys.Return) run(); };
         f.Controls.AddRange(new Control[] { q, label, next });
@@ -215,11 +215,10 @@ internal partial class ForgeBrowser : Form
             if (e.KeyData == Keys.F1 || e.KeyData == Keys.F5 || e.KeyData == Keys.F11 || (e.KeyData == Keys.Escape && fullscreen) ||
                 ((e.KeyData & Keys.Control) == Keys.Control && new[]{Keys.L,Keys.R,Keys.T,Keys.W,Keys.Tab,Keys.D,Keys.B,Keys.H,Keys.J,Keys.P,Keys.F,Keys.Oemplus,Keys.Add,Keys.OemMinus,Keys.Subtract,Keys.D0}.Contains(e.KeyData & Keys.KeyCode))) {
                 e.Handled = true; e.SuppressKeyPress = true;
-                Keys key = e.KeyData;
                 // Deferred with BeginInvoke so the shortcut runs after the WebView2 key event has
                 // returned, rather than closing or replacing the control from inside its own
                 // handler.
-                BeginInvoke((Action)(() => HandleShortcut(key)));
+                BeginInvoke((Action)(() => HandleShortcut(e.KeyData)));
             }
         };
     }

@@ -178,7 +178,7 @@ partial class ForgeBrowser : Form
         foreach (int value in new[] { 75, 90, 100, 110, 125, 150, 175, 200 }) zoom.Items.Add(value + "%");
         // A saved zoom that is not one of the listed percentages matches no item in the
         // DropDownList, so the box shows nothing selected until the user picks a value.
-        zoom.Text = ((int)Math.Round(defaultPageZoom * 100)) + "%";
+        zoom.Text = Math.Round(defaultPageZoom * 100) + "%";
         // A new zoom is written to settings at once but applied only to the current tab; other
         // open tabs keep their zoom.
         zoom.SelectedIndexChanged += delegate { defaultPageZoom = double.Parse(zoom.Text.TrimEnd('%')) / 100; WriteBrowserSettings(); if (Current != null) Current.ZoomFactor = defaultPageZoom; };

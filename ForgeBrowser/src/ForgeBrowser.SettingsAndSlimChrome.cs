@@ -19,19 +19,19 @@ using System.Windows.Forms;
 
 partial class ForgeBrowser : Form
 {
-    private async void SubmitForgeBrowserTask(Dictionary<string, object> b)
+    private async void SubmitForgeBrowserTask(Dictionary<string, object> message)
     {
         try
         {
-            string id = JsonFields.Text(b, "taskId");
-            // The result is sent back to the chat page under the same taskId, with "true" on
-            // success or "false" and the escaped message on failure.
-            Dictionary<string, object> task = await ForgeTaskClient.Submit(data, JsonFields.Text(b, "title"), JsonFields.Text(b, "prompt"), JsonFields.Texts(b, "seeds"), JsonFields.Long(b, "days"));
+            string id = JsonFields.Text(message, "taskId");
+            // The result is sent back to the start page under the same taskId, with "true" on
+            // success or "false" and the escaped error message on failure.
+            Dictionary<string, object> task = await ForgeTaskClient.Submit(data, JsonFields.Text(message, "title"), JsonFields.Text(message, "prompt"), JsonFields.Texts(message, "seeds"), JsonFields.Long(message, "days"));
             JsonFields.Send(ChatWeb.CallScript(id, "true", task));
         }
         catch (Exception ex)
         {
-            JsonFields.Send(ChatWeb.CallScript(JsonFields.Text(b, "taskId"), "false", "\"" + ChatWeb.Esc(ex.Message) + "\""));
+            JsonFields.Send(ChatWeb.CallScript(JsonFields.Text(message, "taskId"), "false", "\"" + ChatWeb.Esc(ex.Message) + "\""));
         }
     }
     private async void ForgeMissionAction(string operation)
@@ -73,13 +73,12 @@ partial class ForgeBrowser : Form
         // A missing or unreadable visit-bonus.json leaves last at MinValue, so the first probe
         // always runs.
         try{Dictionary<string,object> old=json.Deserialize<Dictionary<string,object>>(File.ReadAllText(path)); DateTime.TryParse(JsonFields.Text(old,"probedAt"),null,System.Globalization.DateTimeStyles.RoundtripKind,out last);}catch{}
-        // The settings are serialized and parsed again so JsonFields.Int reads them from a plain dictionary.
-        int interval=JsonFields.Int(json.Deserialize<Dictionary<string,object>>(json.Serialize(ForgeMissions.Settings(data))),"visitProbeMinutes");if(interval<1)interval=15;
+        int interval=JsonFields.Int(ForgeMissions.Settings(data),"visitProbeMinutes");if(interval<1)interval=15;
         if(!force&&(DateTime.UtcNow-last).TotalMinutes<interval)return;
         try{
             // With a bearer token the body also carries the token and the machine name. Otherwise
             // only the device id is sent.
-            LocalAgent ra=new LocalAgent(root,data);string token=await ra.CloudToken();string body="{\"deviceId\":"+json.Serialize(ForgeEntitlement.DeviceId(data))+"}";if(ForgeEntitlement.Bearer(token)){body="{\"accessToken\":"+json.Serialize(token)+",\"deviceId\":"+json.Serialize(ForgeEntitlement.DeviceId(data))+",\"deviceName\":"+json.Serialize(Environment.MachineName)+"}";}
+            string token=await new LocalAgent(root,data).CloudToken();string body="{\"deviceId\":"+json.Serialize(ForgeEntitlement.DeviceId(data))+"}";if(ForgeEntitlement.Bearer(token)){body="{\"accessToken\":"+json.Serialize(token)+",\"deviceId\":"+json.Serialize(ForgeEntitlement.DeviceId(data))+",\"deviceName\":"+json.Serialize(Environment.MachineName)+"}";}
             HttpWebRequest request=(HttpWebRequest)WebRequest.Create(Updater.Api()+"/api/v1/entitlements");
             request.Method="POST";request.ContentType="application/json";if(ForgeEntitlement.Bearer(token))request.Headers.Add("Authorization",ForgeEntitlement.BearerValue(token));byte[] bytes=Encoding.UTF8.GetBytes(body);using(Stream stream=request.GetRequestStream())stream.Write(bytes,0,bytes.Length);
             using(HttpWebResponse response=(HttpWebResponse)request.GetResponse())using(StreamReader reader=new StreamReader(response.GetResponseStream())){
@@ -91,7 +90,7 @@ partial class ForgeBrowser : Form
                 // settings are left as they were.
                 if(!string.IsNullOrEmpty(probeToken)&&expires>DateTime.UtcNow.AddMinutes(1)){settings["visitProbeToken"]=probeToken;settings["visitProbeExpiresAt"]=expires;}else if(!string.IsNullOrEmpty(cachedToken)&&tokenStored>DateTime.UtcNow.AddDays(-14)){settings["visitProbeToken"]=cachedToken;settings["visitProbeExpiresAt"]=DateTime.MinValue;}
                 settings=ForgeMissions.Normalize(settings);
-                File.WriteAllText(ForgeMissions.Path(data),json.Serialize(settings));
+                File.WriteAllText(ForgeMissions.SettingsPath(data),json.Serialize(settings));
                 // probedAt is written only after a successful response, so a failed probe is
                 // retried on the next pass rather than after a full interval.
                 Dictionary<string,object> payload=new Dictionary<string,object>();payload["result"]=result;payload["probedAt"]=DateTime.UtcNow.ToString("o");File.WriteAllText(path,json.Serialize(payload));
@@ -327,10 +326,9 @@ partial class ForgeBrowser : Form
             };
             b.FlatAppearance.BorderSize = 0;
             b.FlatAppearance.MouseOverBackColor = item[0] == "×" ? Color.FromArgb(93, 47, 54) : Color.FromArgb(37, 50, 61);
-            string kind = item[0];
             b.Click += delegate {
-                if (kind == "×") Close();
-                else if (kind == "−") WindowState = FormWindowState.Minimized;
+                if (item[0] == "×") Close();
+                else if (item[0] == "−") WindowState = FormWindowState.Minimized;
                 else WindowState = WindowState == FormWindowState.Maximized ? FormWindowState.Normal : FormWindowState.Maximized;
             };
             controls.Controls.Add(b);
@@ -375,7 +373,7 @@ partial class ForgeBrowser : Form
         Shown += delegate {
             // Attribute 33 is the window corner preference, and 2 asks for rounded corners. Older
             // Windows versions reject it, so any failure is ignored.
-            try { int dark=2; DwmSetWindowAttribute(Handle, 33 /*DWMWA_WINDOW_CORNER_PREFERENCE*/, ref dark, sizeof(int)); } catch { }
+            try { int round=2; DwmSetWindowAttribute(Handle, 33 /*DWMWA_WINDOW_CORNER_PREFERENCE*/, ref round, sizeof(int)); } catch { }
             RefreshSlimTabs();
         };
         RefreshSlimTabs();
@@ -408,8 +406,7 @@ partial class ForgeBrowser : Form
         {
             Button list = ChromeButton("⋯", "All open tabs", delegate {
                 ContextMenuStrip menu = new ContextMenuStrip { ShowImageMargin = false };
-                // The loop variable is copied into a local so each menu item selects its own tab.
-                foreach (TabPage candidate in tabs.TabPages) { TabPage tab=candidate; menu.Items.Add(new ToolStripMenuItem(candidate.Text, null, delegate { tabs.SelectedTab=tab; }) { Checked=tabs.SelectedTab==candidate }); }
+                foreach (TabPage tab in tabs.TabPages) menu.Items.Add(new ToolStripMenuItem(tab.Text, null, delegate { tabs.SelectedTab=tab; }) { Checked=tabs.SelectedTab==tab });
                 menu.Closed += delegate { BeginInvoke(new Action(menu.Dispose)); };
                 menu.Show(slimTabStrip, new Point(8, 32));
             });
@@ -418,20 +415,19 @@ partial class ForgeBrowser : Form
             slimTabStrip.Controls.Add(list);
             x += 32;
         }
-        foreach (TabPage candidate in tabs.TabPages.Cast<TabPage>().Skip(first).Take(visible))
+        foreach (TabPage tab in tabs.TabPages.Cast<TabPage>().Skip(first).Take(visible))
         {
-            TabPage tab = candidate;
-            bool selected = tabs.SelectedTab == candidate;
+            bool selected = tabs.SelectedTab == tab;
             Panel box = new Panel { Left=x, Top=4, Width=184, Height=29, BackColor=selected ? ThemeField : slimCaption.BackColor };
             Button select = new Button {
-                Text=candidate.Text, AccessibleName="Select tab: "+candidate.Text, AccessibleRole=AccessibleRole.PageTab,
+                Text=tab.Text, AccessibleName="Select tab: "+tab.Text, AccessibleRole=AccessibleRole.PageTab,
                 AutoEllipsis=true, TextAlign=ContentAlignment.MiddleLeft, Dock=DockStyle.Fill,
                 FlatStyle=FlatStyle.Flat, BackColor=box.BackColor, ForeColor=ThemeText,
                 Font=new Font("Segoe UI",8.5f), Padding=new Padding(9,0,0,0), Margin=new Padding(0)
             };
             select.FlatAppearance.BorderSize = 0;
             Button close = new Button {
-                Text="×", AccessibleName="Close tab: "+candidate.Text, Width=27, Dock=DockStyle.Right,
+                Text="×", AccessibleName="Close tab: "+tab.Text, Width=27, Dock=DockStyle.Right,
                 FlatStyle=FlatStyle.Flat, BackColor=box.BackColor, ForeColor=Color.FromArgb(111, 142, 153),
                 Font=new Font("Segoe UI",10), Margin=new Padding(0)
             };
@@ -524,7 +520,7 @@ partial class ForgeBrowser : Form
         {
             // InvalidOperationException from CloudToken means sign-in is needed. The check stops
             // without recording a time, so it is retried later.
-            LocalAgent ra=new LocalAgent(root,data);string token;try{token=await ra.CloudToken();}catch(InvalidOperationException){SetUpdateMessage(Branding.Member + " sign-in needed.");return;} string body = "{}";
+            string token;try{token=await new LocalAgent(root,data).CloudToken();}catch(InvalidOperationException){SetUpdateMessage(Branding.Member + " sign-in needed.");return;} string body = "{}";
             if (ForgeEntitlement.Bearer(token))
             {
                 body = "{\"accessToken\":" + json.Serialize(token) + ",\"deviceId\":" + json.Serialize(ForgeEntitlement.DeviceId(data)) + "}";

@@ -23,14 +23,14 @@ partial class ForgeBrowser : Form {
       foreach (var m in rows.Where(x => (x["title"] + " " + x["url"]).IndexOf(filter.Text, StringComparison.OrdinalIgnoreCase) >= 0)) {
         var row = new ListViewItem(new[] { m["title"], m["url"] }); row.Tag = m; list.Items.Add(row); } };
     filter.TextChanged += (s, e) => populate();
-    var a = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 48, Padding = new Padding(8) };
+    var actions = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 48, Padding = new Padding(8) };
     var open = new Button { Text = "Open in new tab", AutoSize = true };
     open.Click += (s, e) => { if (list.SelectedItems.Count == 0) return; OpenNew(((Dictionary<string, string>)list.SelectedItems[0].Tag)["url"]); f.Close(); };
     list.DoubleClick += (s, e) => open.PerformClick();
-    var b = new Button { Text = "Remove selected", AutoSize = true };
+    var remove = new Button { Text = "Remove selected", AutoSize = true };
     // Removes from the shared list and saves at once, then refilters with the current filter text.
-    b.Click += (s, e) => { if (list.SelectedItems.Count == 0) return; rows.Remove((Dictionary<string, string>)list.SelectedItems[0].Tag); SaveLibrary(saved ? "bookmarks" : "history", rows); populate(); };
-    a.Controls.Add(open); a.Controls.Add(b); f.Controls.Add(list); f.Controls.Add(filter); f.Controls.Add(a);
+    remove.Click += (s, e) => { if (list.SelectedItems.Count == 0) return; rows.Remove((Dictionary<string, string>)list.SelectedItems[0].Tag); SaveLibrary(saved ? "bookmarks" : "history", rows); populate(); };
+    actions.Controls.Add(open); actions.Controls.Add(remove); f.Controls.Add(list); f.Controls.Add(filter); f.Controls.Add(actions);
     populate(); f.ShowDialog(this); } }
 
   void InitializeCollections() {
@@ -52,8 +52,8 @@ partial class ForgeBrowser : Form {
     // Favorites come before bookmarks, so a URL in both shows the favorite's title; at most seven
     // buttons are drawn.
     foreach (var row in favorites.Concat(bookmarks).GroupBy(x=>x["url"]).Select(g=>g.First()).Take(7)) {
-      var c = row; string title = row["title"]; var b = new Button { Text = "◇  " + (title.Length > 22 ? title.Substring(0,22)+"…" : title), AccessibleName = "Favorite: " + title, AutoSize = true, Height = 25, FlatStyle = FlatStyle.Flat, Margin = new Padding(0,0,8,0), Padding = new Padding(2,0,7,0), ForeColor = ThemeText, BackColor = ThemePanel, Font = new Font("Segoe UI", 8f) };
-      b.FlatAppearance.BorderSize = 0; b.FlatAppearance.MouseOverBackColor = Color.FromArgb(33, 45, 54); b.Click += (s,e)=>Navigate(c["url"]); favoritesBar.Controls.Add(b); }
+      string title = row["title"]; var b = new Button { Text = "◇  " + (title.Length > 22 ? title.Substring(0,22)+"…" : title), AccessibleName = "Favorite: " + title, AutoSize = true, Height = 25, FlatStyle = FlatStyle.Flat, Margin = new Padding(0,0,8,0), Padding = new Padding(2,0,7,0), ForeColor = ThemeText, BackColor = ThemePanel, Font = new Font("Segoe UI", 8f) };
+      b.FlatAppearance.BorderSize = 0; b.FlatAppearance.MouseOverBackColor = Color.FromArgb(33, 45, 54); b.Click += (s,e)=>Navigate(row["url"]); favoritesBar.Controls.Add(b); }
     var add = new Button { Text = favorites.Count == 0 ? "☆  Add a favorite" : "+", AccessibleName = "Add current page to favorites", AutoSize = true, Height = 25, FlatStyle = FlatStyle.Flat, ForeColor = ThemeAccent, BackColor = ThemePanel, Font = new Font("Segoe UI", 8f), Margin = new Padding(0) };
     add.FlatAppearance.BorderSize = 0;
     // On the start page or with no page loaded, the button opens the favorites list instead of
@@ -81,7 +81,7 @@ partial class ForgeBrowser : Form {
       if (!Uri.TryCreate(e.Source, UriKind.Absolute, out source) || source.Scheme != "https" || source.Host != "forge.local" || source.AbsolutePath != "/start.html") return;
       // An exception from any action is posted back to the start page as a notice rather than
       // escaping the event handler.
-      try { var b = json.Deserialize<Dictionary<string,object>>(e.WebMessageAsJson); if (!b.ContainsKey("kind") || Convert.ToString(b["kind"]) != "forge-start") return; StartAction(web, b); }
+      try { var message = json.Deserialize<Dictionary<string,object>>(e.WebMessageAsJson); if (!message.ContainsKey("kind") || Convert.ToString(message["kind"]) != "forge-start") return; StartAction(web, message); }
       catch (Exception ex) { web.CoreWebView2.PostWebMessageAsJson(json.Serialize(new { kind="forge-start-notice", message=ex.Message })); }
     };
     web.CoreWebView2.NavigationCompleted += (s,e) => { if (IsStartPage(web)) PublishStartState(); };
@@ -94,30 +94,30 @@ partial class ForgeBrowser : Form {
     }
   }
   void ShowLibrary(bool saved) { ShowCollections(saved ? "bookmarks" : "history"); }
-  void StartAction(WebView2 web, Dictionary<string, object> b) {
+  void StartAction(WebView2 web, Dictionary<string, object> message) {
     JsonFields.Sink = script => web.CoreWebView2.ExecuteScriptAsync(script);
-    string action = Convert.ToString(b["action"]);
+    string action = Convert.ToString(message["action"]);
     if (action == "ready") PublishStartState();
-    else if (action == "forge-submit") SubmitForgeBrowserTask(b);
-    else if (action == "forge-mission") ForgeMissionAction(Convert.ToString(b["operation"]));
+    else if (action == "forge-submit") SubmitForgeBrowserTask(message);
+    else if (action == "forge-mission") ForgeMissionAction(Convert.ToString(message["operation"]));
     else if (action == "connect-desktop") { if (forgeConnected) DisconnectForgeDesktop(); else ConnectForgeDesktop(); }
-    else if (action == "navigate") web.CoreWebView2.Navigate(WebAddress(Convert.ToString(b["url"])));
-    else if (action == "search") web.CoreWebView2.Navigate(AddressBarUrl(Convert.ToString(b["query"])));
+    else if (action == "navigate") web.CoreWebView2.Navigate(WebAddress(Convert.ToString(message["url"])));
+    else if (action == "search") web.CoreWebView2.Navigate(AddressBarUrl(Convert.ToString(message["query"])));
     else if (action == "settings") ShowBrowserSettings();
     else if (action == "downloads") ShowDownloads();
-    else if (action == "add-favorite") AddFavorite(Convert.ToString(b["title"]), Convert.ToString(b["url"]));
+    else if (action == "add-favorite") AddFavorite(Convert.ToString(message["title"]), Convert.ToString(message["url"]));
     else if (action == "clear-collection" || action == "delete-selected") {
       // Only these three names map to a list; any other value is rejected below.
-      string c = Convert.ToString(b["collection"]); var rows = c=="history"?visits:(c=="bookmarks"?bookmarks:(c=="favorites"?favorites:null));
+      string collection = Convert.ToString(message["collection"]); var rows = collection=="history"?visits:(collection=="bookmarks"?bookmarks:(collection=="favorites"?favorites:null));
       if (rows == null) throw new Exception("Choose history, bookmarks or favorites.");
       // The urls list is read only for delete-selected; clear-collection counts every row.
-      var selected = new HashSet<string>(); if (action == "delete-selected" && b.ContainsKey("urls")) foreach (object u in (System.Collections.IEnumerable)b["urls"]) selected.Add(Convert.ToString(u));
+      var selected = new HashSet<string>(); if (action == "delete-selected" && message.ContainsKey("urls")) foreach (object u in (System.Collections.IEnumerable)message["urls"]) selected.Add(Convert.ToString(u));
       int count = action == "clear-collection" ? rows.Count : rows.Count(x => selected.Contains(x["url"]));
       // Nothing to remove means no confirmation dialog and no save.
       if (count == 0) return;
-      if (MessageBox.Show(this, "Remove "+count+" item(s) from "+c+"? This only changes your local browser library.", "Clear "+c, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
+      if (MessageBox.Show(this, "Remove "+count+" item(s) from "+collection+"? This only changes your local browser library.", "Clear "+collection, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
       if (action == "clear-collection") rows.Clear(); else rows.RemoveAll(x => selected.Contains(x["url"]));
-      SaveLibrary(c, rows); RefreshFavoritesBar(); PublishStartState();
+      SaveLibrary(collection, rows); RefreshFavoritesBar(); PublishStartState();
     } else throw new Exception("This browser action is not supported.");
   }
   string HomePageUrl { get { return savedHome ?? DefaultHomePage; } }
@@ -204,14 +204,14 @@ partial class ForgeBrowser : Form {
     var bottom = new CheckBox { Text = "Address bar at bottom", Checked = addressBarAtBottom, AutoSize = true, Margin = new Padding(0, 8, 0, 8) };
     page.Controls.Add(bottom);
     page.Controls.Add(SettingsAction("Save browsing preferences", () => {
-      string home2 = HomeAddress(home.Text), custom = template.Text.Trim();
+      string homePage = HomeAddress(home.Text), custom = template.Text.Trim();
       // Validates the custom template before any setting changes, so a bad template leaves all
       // settings as they were.
       if (providers.SelectedIndex == SearchTemplates.Length) SearchAddress(custom, "test");
       // The previous values are kept so a failed settings write restores them before the error is
       // rethrown.
       string oldHome = savedHome; int oldProvider = searchProvider; string oldCustom = customSearch; bool oldBottom = addressBarAtBottom;
-      savedHome = home2; searchProvider = providers.SelectedIndex; customSearch = custom; addressBarAtBottom = bottom.Checked;
+      savedHome = homePage; searchProvider = providers.SelectedIndex; customSearch = custom; addressBarAtBottom = bottom.Checked;
       try { WriteBrowserSettings(); } catch { savedHome = oldHome; searchProvider = oldProvider; customSearch = oldCustom; addressBarAtBottom = oldBottom; throw; }
       PositionAddressBar(); status.Text = "Browsing preferences saved.";
     }));

@@ -172,7 +172,7 @@ partial class ForgeBrowser : Form
         if (pendingUpdate == null)
         {
             if (updateBusy) return;
-            // Guards the download path the same way CheckBrowserUpdate guards a check.
+            // Guards the download path the same way CheckUpdatesAsync guards a check.
             updateBusy = true;
             try { await DownloadVerifiedUpdate(); } finally { updateBusy = false; }
             return;

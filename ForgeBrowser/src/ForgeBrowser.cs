@@ -285,7 +285,7 @@ partial class ForgeBrowser : Form
                     // Requests to the chat service port are not intercepted here, so the page
                     // talks to the real local service. Every other loopback port goes through the
                     // checks below.
-                    int port = LocalPort(request.Request.Uri); if (port == 43177) return;
+                    if (LocalPort(request.Request.Uri) == 43177) return;
                     if (!(request.Request.Headers.Contains("Origin") && string.Equals(request.Request.Headers.GetHeader("Origin"), "https://dalrerex.ca", StringComparison.OrdinalIgnoreCase)) &&
                         !((request.Request.Method == "GET" || request.Request.Method == "HEAD") && LocalPreviewOrigin(request))) return;
                     request.Response = view.CoreWebView2.Environment.CreateWebResourceResponse(new MemoryStream(new byte[0]), 204, "No Content", "Access-Control-Allow-Origin: *\r\nAccess-Control-Allow-Methods: GET, HEAD\r\nAccess-Control-Allow-Headers: Content-Type\r\nVary: Origin");
@@ -343,13 +343,11 @@ partial class ForgeBrowser : Form
     async Task ClearLegacyLocationDenials(CoreWebView2Profile websiteProfile)
     {
         // marker is the version written to location-migration.txt. The migration runs again only
-        // while the file is missing or holds a different value. migrated must match marker, or it
-        // will run on every start.
+        // while the file is missing or holds a different value.
         const int marker = 2;
         string file = Path.Combine(data, "location-migration.txt");
         if (!File.Exists(file) || File.ReadAllText(file).Trim() != marker.ToString())
         {
-            string migrated = "2";
             const string script = @"(function(){
 function clear(db){return new Promise(resolve=>{let tx=db.transaction('hostData','readwrite'),store=tx.objectStore('hostData'),request=store.openCursor(),remaining=0,done=false;
 function maybe(){if(done&&remaining===0)resolve(true)}tx.onerror=()=>resolve(false);
@@ -393,7 +391,7 @@ globalThis.indexedDB.open('SingletonHostData').onsuccess=event=>clear(event.targ
             await completed.Task; Controls.Remove(tab); tab.Dispose();
             // The marker is written only when navigation, the filter and the script all succeeded.
             // A partial run is retried on the next start.
-            if (navigationSucceeded && filterInstalled) { if (cleared) { File.WriteAllText(file, migrated); status.Text = "Chat can request your location only when you click Find my location."; } else status.Text = "Chat location prompts could not be restored. Restart Forge Browser and try again."; }
+            if (navigationSucceeded && filterInstalled) { if (cleared) { File.WriteAllText(file, marker.ToString()); status.Text = "Chat can request your location only when you click Find my location."; } else status.Text = "Chat location prompts could not be restored. Restart Forge Browser and try again."; }
         }
     }
     void CloseTab()
@@ -451,13 +449,13 @@ globalThis.indexedDB.open('SingletonHostData').onsuccess=event=>clear(event.targ
             // The size limit is checked before JSON parsing, so oversized messages never reach the
             // deserializer.
             if (message.Length > 10000) throw new Exception("Shorten the report and try again.");
-            var data = json.Deserialize<Dictionary<string, string>>(message); string action;
+            var report = json.Deserialize<Dictionary<string, string>>(message); string action;
             // Messages with any other action are ignored without a reply.
-            if (!data.TryGetValue("action", out action) || action != "prepare-report") return;
-            string reasonValue; string reply;
+            if (!report.TryGetValue("action", out action) || action != "prepare-report") return;
+            string reason; string reply;
             // The reason must be one of the three fixed strings, and the reply must not be blank.
-            if (!data.TryGetValue("reason", out reasonValue) || Array.IndexOf(new[] { "Unsafe or offensive", "Incorrect information", "Other" }, reasonValue) < 0 || !data.TryGetValue("reply", out reply) || string.IsNullOrWhiteSpace(reply)) throw new Exception("Enter a reply and choose a reason.");
-            string body = "Forge SI Web Browser · Local Chat preview\r\nReason: " + reasonValue + "\r\n\r\n" + reply.Trim();
+            if (!report.TryGetValue("reason", out reason) || Array.IndexOf(new[] { "Unsafe or offensive", "Incorrect information", "Other" }, reason) < 0 || !report.TryGetValue("reply", out reply) || string.IsNullOrWhiteSpace(reply)) throw new Exception("Enter a reply and choose a reason.");
+            string body = "Forge SI Web Browser · Local Chat preview\r\nReason: " + reason + "\r\n\r\n" + reply.Trim();
             string link = "mailto:support@browser-help.example?subject=Forge%20Chat%20AI%20reply%20report&body=" + Uri.EscapeDataString(body);
             // Drafts longer than 3800 characters are refused before the mail client is started.
             if (link.Length > 3800) throw new Exception("Shorten the edited reply before opening the email draft.");
@@ -544,18 +542,18 @@ globalThis.indexedDB.open('SingletonHostData').onsuccess=event=>clear(event.targ
             // the process is killed.
             if (waited >= 30 && !candidate.HasExited)
             {
-                bool oldRequiresReset = ModelDownloaded && ModelInstalled;
+                bool modelReady = ModelDownloaded && ModelInstalled;
                 try { candidate.Kill(); candidate.WaitForExit(2000); } catch { }
                 candidate = null;
-                status.Text = oldRequiresReset ?
+                status.Text = modelReady ?
                     "Setup stalled after the model files finished downloading. Close any stuck browser window and open Forge Browser once more." :
                     "Setup is taking longer than expected. If this continues, restart your Windows user profile and try again.";
                 return;
             }
             // The dot count cycles from 0 to 3, moving on every 5 rounds, which is about once a
             // second.
-            string message = new string('.', (waited / 5) % 4);
-            status.Text = (ModelDownloaded ? "Connecting" : "Preparing offline Chat") + message + "! This can take a minute.";
+            string dots = new string('.', (waited / 5) % 4);
+            status.Text = (ModelDownloaded ? "Connecting" : "Preparing offline Chat") + dots + "! This can take a minute.";
             await Task.Delay(200); waited++;
         }
         if (!candidate.HasExited) try { candidate.Kill(); } catch { }

@@ -93,10 +93,10 @@ static class ForgeEntitlement {
 
 static class ForgeMissions {
  // A missing file has a 1601 write time, so it reads as idle.
- public static string UserPresence(string data) { return DateTime.UtcNow - File.GetLastWriteTimeUtc(System.IO.Path.Combine(data, "last-browser-use.txt")) < TimeSpan.FromMinutes(15) ? "active" : "idle"; }
+ public static string UserPresence(string data) { return DateTime.UtcNow - File.GetLastWriteTimeUtc(Path.Combine(data, "last-browser-use.txt")) < TimeSpan.FromMinutes(15) ? "active" : "idle"; }
  // The key the last refresh-missions reply carried.
- public static string TaskKey(string data) { try { return JsonFields.Text(new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(System.IO.Path.Combine(data, "refresh-missions.json"))), "taskKey"); } catch { return ""; } }
- public static Dictionary<string, object> Settings(string data) { try { return new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(Path(data))) ?? new Dictionary<string, object>(); } catch { return new Dictionary<string, object>(); } }
+ public static string TaskKey(string data) { try { return JsonFields.Text(new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(Path.Combine(data, "refresh-missions.json"))), "taskKey"); } catch { return ""; } }
+ public static Dictionary<string, object> Settings(string data) { try { return new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(SettingsPath(data))) ?? new Dictionary<string, object>(); } catch { return new Dictionary<string, object>(); } }
  // Keeps only the three known keys with valid values; the expiry is stored as a round-trip string.
  public static Dictionary<string, object> Normalize(Dictionary<string, object> settings) {
   Dictionary<string, object> clean = new Dictionary<string, object>(); object v; DateTime at;
@@ -108,7 +108,7 @@ static class ForgeMissions {
   }
   return clean;
  }
- public static string Path(string data) { return System.IO.Path.Combine(data, "forge-missions.json"); }
+ public static string SettingsPath(string data) { return Path.Combine(data, "forge-missions.json"); }
 }
 
 static class Updater {
