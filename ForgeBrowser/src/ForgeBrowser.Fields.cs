@@ -32,7 +32,7 @@ partial class ForgeBrowser : Form
     readonly List<Dictionary<string, string>> bookmarks = new List<Dictionary<string, string>>(), visits = new List<Dictionary<string, string>>(), favorites = new List<Dictionary<string, string>>();
     int searchProvider;
     double defaultPageZoom = 1.0;
-    DateTime lastWebkitPermission, lastUpdateCheck;
+    DateTime lastPermissionClick, lastUpdateCheck;
     Task locationMigration;
     CoreWebView2Environment environment;
     AdultFilter filter;

@@ -303,12 +303,12 @@ partial class ForgeBrowser : Form
             view.CoreWebView2.PermissionRequested += delegate (object caller, CoreWebView2PermissionRequestedEventArgs e)
             {
                 // A permission request counts as user-initiated only when it arrives within one
-                // second of the time stored in lastWebkitPermission. Otherwise the prompt is left
+                // second of the time stored in lastPermissionClick. Otherwise the prompt is left
                 // to the default WebView2 handling.
-                bool likelyUserClick = (DateTime.UtcNow - lastWebkitPermission).TotalMilliseconds < 1000;
+                bool likelyUserClick = (DateTime.UtcNow - lastPermissionClick).TotalMilliseconds < 1000;
                 // The timestamp is reset to DateTime.MinValue after every request, so one stored
                 // click can approve at most one request.
-                lastWebkitPermission = DateTime.MinValue;
+                lastPermissionClick = DateTime.MinValue;
                 // Even for a recent click, only notifications, clipboard read and geolocation are
                 // allowed automatically. Every other kind is left at Default.
                 e.State = !likelyUserClick ? CoreWebView2PermissionState.Default : e.PermissionKind == CoreWebView2PermissionKind.Notifications ||
